@@ -67,18 +67,19 @@ namespace XmlDbAdapter
         }
 
         /// <summary>
-        /// The getter hands out a shallow copy of the node list: the list is new but the nodes are
-        /// shared. The setter restores a saved list as the cursor.
+        /// The getter hands out a shallow copy of the node list (the list is new but the nodes are
+        /// shared) with the current type. The setter restores both as the cursor.
         /// </summary>
         public override object Bookmark
         {
             get
             {
-                return Clone(Tag);
+                return new object[] { Tag == null ? null : Clone(Tag), Tag2 };
             }
             set
             {
-                Tag = value;
+                Tag = ((object[])value)[0];
+                Tag2 = ((object[])value)[1];
             }
         }
 
@@ -405,10 +406,6 @@ namespace XmlDbAdapter
 				return retVar1;
 			}
 
-			// atrow counts nodes visited, and resrow counts nodes added to the result.
-			int atrow = 0;
-			int resrow = 0;
-
 			foreach(XmlInfoSet xi in tagind)
 			{
                 IDataSourceNode newnode = null;
@@ -500,29 +497,22 @@ namespace XmlDbAdapter
 					}
 				}
 
-                // Sorts the collected nodes by PreferredSort, or by the type's DefaultSort when
-                // none is given.
-                if (ctype_coll != null && ctype_coll.Schema != null && ctype_coll.SchemaElementName != null)
-                {
-                    ctype_coll.Sort(request.PreferredSort == null ?
-                        ctype_coll.Schema.FindElement(ctype_coll.SchemaElementName).DefaultSort : request.PreferredSort);
-                }
-   
-                
-                // RowsToReturn of -1 means no limit. Otherwise the loop stops once resrow reaches
-                // RowsToReturn + 1, so StartingAtRow 10 and RowsToReturn 5 collect rows 10 to 15.
-                if (request.RowsToReturn != -1 && resrow >= request.RowsToReturn+1)
-                    break;
-
-				if (atrow >= request.StartingAtRow)
-				{
-					ctype_coll.Add(newnode);
-                    resrow++;
-				}
-
-				atrow++;	
-				
+				ctype_coll.Add(newnode);
 			}
+
+            // Sorts the collected nodes by PreferredSort, or by the type's DefaultSort when
+            // none is given.
+            if (ctype_coll != null && ctype_coll.Schema != null && ctype_coll.SchemaElementName != null)
+            {
+                ctype_coll.Sort(request.PreferredSort == null ?
+                    ctype_coll.Schema.FindElement(ctype_coll.SchemaElementName).DefaultSort : request.PreferredSort);
+            }
+
+            // Then pages the sorted rows. RowsToReturn of -1 means no limit. Otherwise RowsToReturn + 1
+            // rows are kept, so StartingAtRow 10 and RowsToReturn 5 give rows 10 to 15.
+            ctype_coll.RemoveRange(0, Math.Min(request.StartingAtRow, ctype_coll.Count));
+            if (request.RowsToReturn != -1 && ctype_coll.Count > request.RowsToReturn + 1)
+                ctype_coll.RemoveRange(request.RowsToReturn + 1, ctype_coll.Count - request.RowsToReturn - 1);
 
 			QueryResponse retVar = new SaxdaAPI.QuerySource.QueryResponse();
             // A single match is returned as the node itself, while zero or several matches return
@@ -590,7 +580,7 @@ namespace XmlDbAdapter
             /// </summary>
             private void DeepSort(XmlSequence seq)
             {
-                if (seq == null)
+                if (seq == null || seq.SchemaElementName == null)
                     return;
 
                 if (seq.SchemaElementName != null)

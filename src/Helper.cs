@@ -330,7 +330,7 @@ namespace XmlDbAdapter
                     request.Fields = new FieldReference[] { new FieldReference(request.ForeignField) };
 
                     IDataSourceSequence foreignLinkNodes = host.RunSnapshotQuery(database.StartSession(), pathExpr, request) as IDataSourceSequence;
-                    if (foreignLinkNodes != null && foreignLinkNodes.Count > 50)
+                    if (foreignLinkNodes != null && foreignLinkNodes.Count > 50 && Radeo.Utilities.Utility.ActionSender.FormStatus != null)
                     {
                         Radeo.Utilities.Utility.ActionSender.FormStatus.RemainingInPost = 1d;
                         Radeo.Utilities.Utility.ActionSender.FormStatus.UserStatus = "Updating links...";
@@ -359,7 +359,7 @@ namespace XmlDbAdapter
                                     database.StartSession().UpdateAction.ExecuteUpdate(data2.Path, data2.GetChanges(true), new string[0], false, updateConfig);
                                 }
 
-                                if (foreignLinkNodes.Count > 50)
+                                if (foreignLinkNodes.Count > 50 && Radeo.Utilities.Utility.ActionSender.FormStatus != null)
                                 {
                                     Radeo.Utilities.Utility.ActionSender.FormStatus.RemainingInPost = (int)Math.Round((1.0 * q / (foreignLinkNodes.Count - 1)) * 100, 0);
                                     Radeo.Utilities.Utility.ActionSender.FormStatus.UserStatus = "Updating links...";
@@ -693,12 +693,12 @@ namespace XmlDbAdapter
                 {
                     if (warnCount > 3)
                     {
-						validationResult.AddWarning(Radeo.Utilities.Utility.ToString(gxdotnet.Splitter.SplitterCtl.Worksheet.Constants.ErrorFieldMissing3),
-							Radeo.Utilities.Utility.ToString(gxdotnet.Splitter.SplitterCtl.Worksheet.Constants.ErrorFieldMissing4), null);
+						validationResult.AddWarning(Radeo.Utilities.Utility.ToString(XmlFileDb.Constants.ErrorFieldMissing3),
+							Radeo.Utilities.Utility.ToString(XmlFileDb.Constants.ErrorFieldMissing4), null);
 						return validationResult;
                     }
-                    validationResult.AddWarning(Radeo.Utilities.Utility.ToString(gxdotnet.Splitter.SplitterCtl.Worksheet.Constants.ErrorFieldMissing1).Replace("$",element.GetTitle()),
-						Radeo.Utilities.Utility.ToString(gxdotnet.Splitter.SplitterCtl.Worksheet.Constants.ErrorFieldMissing2).Replace("$",element.GetTitle()), null);
+                    validationResult.AddWarning(Radeo.Utilities.Utility.ToString(XmlFileDb.Constants.ErrorFieldMissing1).Replace("$",element.GetTitle()),
+						Radeo.Utilities.Utility.ToString(XmlFileDb.Constants.ErrorFieldMissing2).Replace("$",element.GetTitle()), null);
                     warnCount++;
                 }
             }
@@ -851,9 +851,9 @@ namespace XmlDbAdapter
 
                         //Get path for file
                         CPathExpression path = request.Path.Clone();
-                        if (path.GetLastPathItem().GetPredicate().Items == null)
+                        Schema.ComplexType ct = path.GetCType(data.Schema);
+                        if (path.GetLastPathItem().GetPredicate().GetValue(ct.PrimaryKey.Field1) == null)
                         {
-                            Schema.ComplexType ct = path.GetCType(data.Schema);
                             path.GetLastPathItem().ClearPredicates();
                             path.GetLastPathItem().GetPredicate().AddPredicate(ct.PrimaryKey.Field1, node.GetChildData(ct.PrimaryKey.Field1));
                         }
@@ -934,15 +934,15 @@ namespace XmlDbAdapter
                 if (val != null && i == path.Path.Length)
                     dataKey = val.ToString();
             }
-            relPath.Append(curType.Name + "\\");
+            relPath.Append(curType.Name + Path.DirectorySeparatorChar);
 
             if (dataKey != null)
-                relPath.Append(dataKey + "\\");
+                relPath.Append(dataKey + Path.DirectorySeparatorChar);
 
             if (node != null && (path.GetLastPathItem().GetPredicate() == null || path.GetLastPathItem().GetPredicate().Items == null))
             {
                 string keyCol = node.Schema.FindElement(node.SchemaElementName).PrimaryKey.Field1;
-                relPath.Append(node.GetChildData(keyCol).ToString() + "\\");
+                relPath.Append(node.GetChildData(keyCol).ToString() + Path.DirectorySeparatorChar);
             }
             else
             {
@@ -1006,12 +1006,12 @@ namespace XmlDbAdapter
             string fileName = field.Name + ".dat";
             if (op == FileOperation.Delete)
             {
-                File.Delete(documentFolder + fileName);
+                File.Delete(Path.Combine(documentFolder, fileName));
                 return;
             }
 
             FileStream fs = null;
-            fs = File.Create(documentFolder + fileName);
+            fs = File.Create(Path.Combine(documentFolder, fileName));
             if (file.FileStream != null)
             {
 				try

@@ -12,12 +12,12 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using MongoDB.Driver.Builders;
-using VelririoAPI;
+using SaxdaAPI;
 using MongoDB.Driver;
 using MongoDB.Bson;
 using System.Collections;
 using System.Threading;
-using Welvilor.Utilities;
+using Radeo.Utilities;
 
 namespace XmlDbAdapter
 {
@@ -546,7 +546,7 @@ namespace XmlDbAdapter
                 {
                     if (de.Key.ToString() != ">_id|" && !wanted.Contains(de.Key.ToString()))
                     {
-                        coll.DropIndex((de.Value as IndexInfo).Key);
+                        coll.DropIndexByName((de.Value as IndexInfo).Name);
                     }
                 }
             }
@@ -583,7 +583,7 @@ namespace XmlDbAdapter
         /// and Abort then visit every registered collection in fixed phases that either promote
         /// these records or undo them.
         /// </summary>
-        public class MongoMVCCTxn : Welvilor.Utilities.Utility.ITxnEnlist
+        public class MongoMVCCTxn : Radeo.Utilities.Utility.ITxnEnlist
         {
             public enum Operation
             {
@@ -626,7 +626,7 @@ namespace XmlDbAdapter
             {
                 if (op == Operation.Commit)
                 {
-                    QueryComplete query1 = Query.Or(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.Or(new IMongoQuery[] 
 			{	Query.EQ("__Owner", ID), 
 			    Query.EQ("__AffectedBy", BsonNull.Value)
 			});
@@ -641,7 +641,7 @@ namespace XmlDbAdapter
                 }
                 else
                 {
-                    QueryComplete query1 = Query.Or(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.Or(new IMongoQuery[] 
 			{	Query.EQ("__Owner", ID), 
 			    Query.EQ("__AffectedBy", BsonNull.Value)
 			});
@@ -663,7 +663,7 @@ namespace XmlDbAdapter
             {
                 if (op == Operation.Commit)
                 {
-                    QueryComplete query1 = Query.And(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.And(new IMongoQuery[] 
 			{
 				Query.EQ("__Committed", false),
 				Query.EQ("__Owner", ID),
@@ -681,7 +681,7 @@ namespace XmlDbAdapter
                 {
                     // On rollback, the same records are removed outright, because no committed
                     // version of them exists.
-                    QueryComplete query1 = Query.And(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.And(new IMongoQuery[] 
 			{
 				Query.EQ("__Committed", false),
 				Query.EQ("__Owner", ID),
@@ -730,7 +730,7 @@ namespace XmlDbAdapter
 
                     // The original is found again by its __AffectedBy mark and a non-null
                     // __ReplacedBy, and clearing both marks makes it visible to all readers again.
-                    QueryComplete query1 = Query.And(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.And(new IMongoQuery[] 
 				{ Query.EQ("__AffectedBy", ID), 
 			      Query.NE("__ReplacedBy", BsonNull.Value) });
                     var updateDoc = new BsonDocument();
@@ -754,14 +754,14 @@ namespace XmlDbAdapter
 
                 if (op == Operation.Commit)
                 {
-                    QueryComplete query1 = Query.And(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.And(new IMongoQuery[] 
 			{	Query.EQ("__Owner", ID), Query.EQ("__DeletedBy", ID) });
                     FindUpdate(query1,
                               null);
                 }
                 else
                 {
-                    QueryComplete query1 = Query.And(new IMongoQuery[] 
+                    IMongoQuery query1 = Query.And(new IMongoQuery[] 
 			{	Query.EQ("__Owner", ID), Query.EQ("__DeletedBy", ID) });
                     var updateDoc = new BsonDocument();
                     updateDoc.Add("__Owner", BsonNull.Value);
@@ -783,7 +783,7 @@ namespace XmlDbAdapter
             /// </summary>
             public void ApplyUnlocks(Operation op)
             {
-                QueryComplete query1 =
+                IMongoQuery query1 =
                               Query.EQ("__Locked", ID);
                 var updateDoc = new BsonDocument();
                 updateDoc.Add("__Locked", BsonNull.Value);
@@ -799,7 +799,7 @@ namespace XmlDbAdapter
             /// matching records; otherwise the document's fields are written with $set to all
             /// matches. The first server error aborts the remaining collections.
             /// </summary>
-            void FindUpdate(QueryComplete queryComplete, BsonDocument bsonDocument)
+            void FindUpdate(IMongoQuery queryComplete, BsonDocument bsonDocument)
             {
                 MongoUpdateOptions moptions = new MongoUpdateOptions();
                 // Multi is required because each phase targets every record of the transaction,
@@ -984,7 +984,7 @@ namespace XmlDbAdapter
             /// <summary>
             /// Convenience overload that discards the last path field.
             /// </summary>
-            QueryComplete PathToQuery(Schema.ComplexType ctype, string transactionID, CPathExpression path, bool deep, bool onlyGetTxnRec, QuerySource.QueryRequestDetails qrd)
+            IMongoQuery PathToQuery(Schema.ComplexType ctype, string transactionID, CPathExpression path, bool deep, bool onlyGetTxnRec, QuerySource.QueryRequestDetails qrd)
             {
                 Schema.ElementField ignore;
                 return PathToQuery(ctype, transactionID, path, deep, onlyGetTxnRec, qrd, out ignore);
@@ -996,10 +996,10 @@ namespace XmlDbAdapter
             /// transaction-visibility rule, and the predicates on the last path step. It also
             /// returns the schema field reached by the path.
             /// </summary>
-            QueryComplete PathToQuery(Schema.ComplexType ctype, string transactionID, CPathExpression path, bool deep, bool onlyGetTxnRec, QuerySource.QueryRequestDetails qrd, out Schema.ElementField lastPathField)
+            IMongoQuery PathToQuery(Schema.ComplexType ctype, string transactionID, CPathExpression path, bool deep, bool onlyGetTxnRec, QuerySource.QueryRequestDetails qrd, out Schema.ElementField lastPathField)
             {
-                List<QueryComplete> queries = new List<QueryComplete>();
-                DupDictionary<string, QueryComplete> dupQueries = new DupDictionary<string, QueryComplete>();
+                List<IMongoQuery> queries = new List<IMongoQuery>();
+                DupDictionary<string, IMongoQuery> dupQueries = new DupDictionary<string, IMongoQuery>();
                 int queryCount = 0;
                 CPathItem lastPathItem = path.GetLastPathItem();
 
@@ -1078,7 +1078,7 @@ namespace XmlDbAdapter
                                 {
                                     // Root-level records are stored without _Parent, so a parent
                                     // step with no ID is matched by that field being absent.
-                                    queries.Add(Query.Exists("_Parent", false));
+                                    queries.Add(Query.NotExists("_Parent"));
                                 }
                             }
 
@@ -1120,7 +1120,7 @@ namespace XmlDbAdapter
                         // Only this transaction's update clones are selected. PerformUpdate uses
                         // this so that the $set reaches the clone and never the committed
                         // original.
-                        QueryComplete tQuery =
+                        IMongoQuery tQuery =
                                         Query.EQ("__ModifiedBy", transactionID);
                         queries.Add(tQuery);
 
@@ -1132,7 +1132,7 @@ namespace XmlDbAdapter
                         // replaced, and it is either owned by T or committed. T therefore sees its
                         // own inserts and clones instead of the originals, while other readers see
                         // only committed data.
-                        QueryComplete txQuery =
+                        IMongoQuery txQuery =
                                         Query.And(new IMongoQuery[]{Query.NE("__DeletedBy", transactionID), 
 				                        Query.NE("__ReplacedBy", transactionID),
 				                        Query.Or(new IMongoQuery[] {
@@ -1146,7 +1146,7 @@ namespace XmlDbAdapter
                 else
                 {
                     // Outside a transaction, only committed records are returned.
-                    QueryComplete tQuery =
+                    IMongoQuery tQuery =
                                   Query.EQ("__Committed", true);
                     queries.Add(tQuery);
                 }
@@ -1211,13 +1211,13 @@ namespace XmlDbAdapter
                                 {
                                     // normalize the value to the data type of the field to allow for proper comparison
                                     // in conditional operators such as "<", ">", "<=", ">="
-                                    rhs = VelririoAPI.Utility.ChangeType(rhs, queryField.PrimitiveDataType);
+                                    rhs = SaxdaAPI.Utility.ChangeType(rhs, queryField.PrimitiveDataType);
 
                                     // Decimals are stored as doubles by NodeToBSON, so comparison
                                     // values are converted the same way.
                                     if (rhs is decimal)
                                     {
-                                        rhs = (double)VelririoAPI.Utility.ChangeType(rhs, typeof(double));
+                                        rhs = (double)SaxdaAPI.Utility.ChangeType(rhs, typeof(double));
                                     }
                                 }
 
@@ -1259,10 +1259,10 @@ namespace XmlDbAdapter
                                 }
                                 else if (pred.Comparator.ToUpper().Trim() == "NOTLIKE")
                                 {
-                                    // NOTLIKE wraps the same pattern in $nor, so the match is
+                                    // NOTLIKE wraps the same pattern in $not, so the match is
                                     // inverted.
-                                    queries.Add(Query.Nor(new IMongoQuery[] { Query.Matches(lhs,
-                                               BsonRegularExpression.Create(ToRegEx(rhs))) }));
+                                    queries.Add(Query.Not(Query.Matches(lhs,
+                                               BsonRegularExpression.Create(ToRegEx(rhs)))));
                                 }
                                 else
                                 {
@@ -1280,7 +1280,7 @@ namespace XmlDbAdapter
                 {
                     foreach (string key in dupQueries.Keys)
                     {
-                        List<QueryComplete> all = dupQueries.GetList(key);
+                        List<IMongoQuery> all = dupQueries.GetList(key);
                         if (all.Count == 1)
                         {
                             queries.Add(all[0]);
@@ -1292,7 +1292,7 @@ namespace XmlDbAdapter
                     }
                 }
 
-                QueryComplete q = Query.And(queries.ToArray());
+                IMongoQuery q = Query.And(queries.ToArray());
                 if (Owner.Logging)
                 {
                     Owner.Host.DebugTrace("MongoDB", "Query: " + q.ToJson());
@@ -1385,11 +1385,11 @@ namespace XmlDbAdapter
 
                 bool useTransaction = false;
 
-                if (Welvilor.Utilities.Utility.ActionSender.ReadLocks && Welvilor.Utilities.Utility.CurrentTransaction.Enabled &&
-                    Welvilor.Utilities.Utility.CurrentTransaction.HasEnlistment(typeof(MongoMVCCTxn)))
+                if (Radeo.Utilities.Utility.ActionSender.ReadLocks && Radeo.Utilities.Utility.CurrentTransaction.Enabled &&
+                    Radeo.Utilities.Utility.CurrentTransaction.HasEnlistment(typeof(MongoMVCCTxn)))
                 {
                     MongoMVCCTxn currTxn =
-                                    (MongoMVCCTxn)Welvilor.Utilities.Utility.CurrentTransaction.GetEnlistment(typeof(MongoMVCCTxn));
+                                    (MongoMVCCTxn)Radeo.Utilities.Utility.CurrentTransaction.GetEnlistment(typeof(MongoMVCCTxn));
                     transactionID = currTxn.ID;
                     useTransaction = true;
                 }
@@ -1845,7 +1845,7 @@ namespace XmlDbAdapter
                                             cpath, fr);
 
                                     int count2 = (int)
-                                    VelririoAPI.Utility.ChangeType(node.GetChildData("Count"), typeof(int));
+                                    SaxdaAPI.Utility.ChangeType(node.GetChildData("Count"), typeof(int));
 
                                     tab[fieldName] = count2;
                                 }
@@ -2044,7 +2044,7 @@ namespace XmlDbAdapter
 
                 // The match stage uses the same location, visibility and predicate filter as a
                 // normal, non-deep read of the request path.
-                QueryComplete ourQuery = PathToQuery(ctype, txnID, requestDetails.Path, false, false, requestDetails);
+                IMongoQuery ourQuery = PathToQuery(ctype, txnID, requestDetails.Path, false, false, requestDetails);
 
                 var pipeline = new BsonArray();
 
@@ -2312,7 +2312,7 @@ namespace XmlDbAdapter
                                 FindAndModifyResult far =
                                     sequences.FindAndModify(Query.EQ("Type", node_ctype.Name) /* query */,
                             SortBy.Descending("Counter") /* sort by */,
-                            Update.Inc("Counter", 1), /* update */
+                            MongoDB.Driver.Builders.Update.Inc("Counter", 1), /* update */
                             true, /* return new doc */
                             true /* upsert */);
 
@@ -2516,23 +2516,23 @@ namespace XmlDbAdapter
                     string txnID = null;
                     date = DateTime.MinValue;
 
-                    if (!Welvilor.Utilities.Utility.ActionSender.ReadLocks)
+                    if (!Radeo.Utilities.Utility.ActionSender.ReadLocks)
                     {
                         return null;
                     }
 
-                    if (Welvilor.Utilities.Utility.CurrentTransaction.ShouldStartTxn(typeof(MongoMVCCTxn)))
+                    if (Radeo.Utilities.Utility.CurrentTransaction.ShouldStartTxn(typeof(MongoMVCCTxn)))
                     {
                         MongoMVCCTxn newTx = new MongoMVCCTxn(Owner.Owner);
                         newTx.Register(collectionName);
-                        Welvilor.Utilities.Utility.CurrentTransaction.Enroll(newTx);
+                        Radeo.Utilities.Utility.CurrentTransaction.Enroll(newTx);
                         txnID = newTx.ID;
                         date = newTx.StartDate;
                     }
-                    else if (Welvilor.Utilities.Utility.CurrentTransaction.Enabled)
+                    else if (Radeo.Utilities.Utility.CurrentTransaction.Enabled)
                     {
                         MongoMVCCTxn currTx
-                                        = (MongoMVCCTxn)Welvilor.Utilities.Utility.CurrentTransaction.GetEnlistment(typeof(MongoMVCCTxn));
+                                        = (MongoMVCCTxn)Radeo.Utilities.Utility.CurrentTransaction.GetEnlistment(typeof(MongoMVCCTxn));
                         txnID = currTx.ID;
                         date = currTx.StartDate;
 
@@ -2588,7 +2588,7 @@ namespace XmlDbAdapter
                         if (de.Value is decimal)
                         {
                             /* Decimals are stored as doubles */
-                            doc.Set(de.Key.ToString(), (double)VelririoAPI.Utility.ChangeType(de.Value, typeof(double)));
+                            doc.Set(de.Key.ToString(), (double)SaxdaAPI.Utility.ChangeType(de.Value, typeof(double)));
                         }
 
                     }
@@ -2616,8 +2616,8 @@ namespace XmlDbAdapter
                                 node.GetChildData("_LocLatitude") != null)
                             {
                                 doc.Add("_loc", BsonArray.Create(new double[] {
-				(double)VelririoAPI.Utility.ChangeType(node.GetChildData("_LocLongitude"), typeof(double)),
-				(double)VelririoAPI.Utility.ChangeType(node.GetChildData("_LocLatitude"), typeof(double))
+				(double)SaxdaAPI.Utility.ChangeType(node.GetChildData("_LocLongitude"), typeof(double)),
+				(double)SaxdaAPI.Utility.ChangeType(node.GetChildData("_LocLatitude"), typeof(double))
 				}));
                             }
                         }
@@ -2737,7 +2737,7 @@ namespace XmlDbAdapter
                     {
 
                         // The record is looked up as the current transaction sees it.
-                        QueryComplete query1 =
+                        IMongoQuery query1 =
                                         Owner.PathToQuery(ctype, transactionID, cpath, false, false, null);
 
                         MongoCursor<BsonDocument> cur = null;
@@ -2825,7 +2825,7 @@ namespace XmlDbAdapter
                     // outside one it selects the committed record.
                     bool performUpdateQueryRecord = transactionID == null ? false : true;
 
-                    QueryComplete query = Owner.PathToQuery(ctype, transactionID, cpath, false, performUpdateQueryRecord, null);
+                    IMongoQuery query = Owner.PathToQuery(ctype, transactionID, cpath, false, performUpdateQueryRecord, null);
 
                     try
                     {
@@ -3005,7 +3005,7 @@ namespace XmlDbAdapter
 
                     // The filter sees records as the current transaction does, so its own inserts
                     // and clones are included and replaced originals are not.
-                    QueryComplete query1 =
+                    IMongoQuery query1 =
                                     Owner.PathToQuery(ctype, transactionID, CPathExpression.Compile(path), false, false, null);
 
                     MongoCollection<BsonDocument> coll = Owner.Owner.GetMongoCollection(ctype.Name);
@@ -3080,7 +3080,7 @@ namespace XmlDbAdapter
                 /// A failed remove is recorded as a REMERR warning, and the ActionReturn is thrown
                 /// so that the cascade stops.
                 /// </summary>
-                void DeleteRecord(ActionReturn ret, bool performRealDelete, QueryComplete query, MongoCollection<BsonDocument> coll)
+                void DeleteRecord(ActionReturn ret, bool performRealDelete, IMongoQuery query, MongoCollection<BsonDocument> coll)
                 {
                     try
                     {

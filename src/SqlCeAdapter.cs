@@ -18,8 +18,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
 using SaxdaAPI;
-using SaxdaAPI.Schema;
-using SaxdaAPI.Utility;
+using static SaxdaAPI.Schema;
+using static SaxdaAPI.Utility;
 
 namespace XmlDbAdapter
 {

@@ -1459,7 +1459,7 @@ namespace XmlDbAdapter {
 					.Enumeration) {
 						Hashtable h = new Hashtable();
 						h["EntryID"] = ed.ID;
-						h["Title"] = Utility.ToString( ed.Title );
+						h["Title"] = Radeo.Utilities.Utility.ToString( ed.Title );
 						h["Position"] = ed.SortValue;
 						tdef.DefaultContents.Add( h );
 				}

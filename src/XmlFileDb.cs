@@ -299,7 +299,7 @@ namespace XmlDbAdapter
 		/// <summary>
 		/// Fires a business event through the host only when FireEvents is set and the host has a
 		/// handler for it; the event input is built from the old and new data with the path
-		/// rendered as a string. A result is returned only when the handler cancels the action,
+		/// rendered as a string. Data the handler hands back replaces newData. A result is returned only when the handler cancels the action,
 		/// with Successful forced to false; in every other case, including a handled event that
 		/// goes through, the method returns null, so callers treat null as permission to continue.
 		/// </summary>
@@ -321,6 +321,8 @@ namespace XmlDbAdapter
 				eventRet = host.FireEvent(eventToFire, path, eventInput, out cancelAction, ignoreWarnings);
 				
 				newDataNode = eventRet.Data as IDataSourceNode;
+				if(newDataNode != null)
+					newData = newDataNode;
 				
 				if(cancelAction)
 				{
@@ -620,7 +622,7 @@ namespace XmlDbAdapter
 			//Fire app validation
 			IDataSource valNode = node;
 
-			ActionReturn ar1 = RaiseEvent(ignoredWarnings, nodeomplex.ValidateEvent, ((IProvidesSchema)node).SchemaElementName, null, null, ref valNode);
+			ActionReturn ar1 = RaiseEvent(ignoredWarnings, nodeomplex.ValidateEvent, ((IProvidesSchema)node).SchemaElementName, (string)null, null, ref valNode);
 			if(ar1 != null && !ar1.Successful)
 			{
 				return ar1;
@@ -1106,19 +1108,18 @@ namespace XmlDbAdapter
                 foreach (Schema.ElementField ef in ctype.Fields.Values)
                     if (ef.Sequence && ef.FieldType == Schema.ElementField.ElementFieldType.ComplexType)
                     {
-                        // Each child record is addressed by the field path plus a predicate on its
-                        // type's first primary key field, so a child whose key is 7 gets a
-                        // predicate equal to 7, and that path is resolved again in the recursive
-                        // call.
+                        // Each child record is taken from the node itself (after the delete it is
+                        // no longer in the tree) and addressed by the field path plus a predicate
+                        // on its type's first primary key field, so a child whose key is 7 gets a
+                        // predicate equal to 7.
                         CPathExpression newExpr = expr.Clone();
                         newExpr.AddPath(ef.Name);
-                        CPathExpression newPathOut = null;
-                        foreach (XmlInfoSet ds in XmlFileQuery.ResolvePath(this.Owner, newExpr.ToString(true), false, ref resolveLastItem, ref newPathOut))
+                        foreach (XmlInfoSet ds in (actualNode.GetChildData(ef.Name) as IEnumerable) ?? new object[0])
                         {
                             Schema.ComplexType ctyp = ctype.OwnerSchema.FindElement(ef.ComplexType);
                             CPathExpression _newPathOut = newExpr.Clone();
                             _newPathOut.AppendPredicate(ctyp.PrimaryKey.Field1, ds.GetChildData(ctyp.PrimaryKey.Field1));
-                            CascadeDelRet newCasc = CascadeDeleteEvents(prePost, ignoreWarnings, ctyp.Name, _newPathOut.ToString(true), null,null);
+                            CascadeDelRet newCasc = CascadeDeleteEvents(prePost, ignoreWarnings, ctyp.Name, _newPathOut.ToString(true), ds, _newPathOut);
                             if(newCasc!=null && newCasc.ret!=null && !newCasc.ret.Successful)
                                 return newCasc;
                         }
@@ -1325,15 +1326,6 @@ namespace XmlDbAdapter
 								throw new ApplicationException("No nodes match the given path");
 
 							IDataSource insertPoint = (IDataSource)existing[0];
-                            // When the parent holds a cache under the field name plus
-                            // '__SEQCACHE', the new record is added to it keyed by its ID string;
-                            // a record with no ID fails here with a null reference, reported as a
-                            // failed operation.
-                            Hashtable cachedHash = insertPoint.GetChildData(resolveLastItem.Name + "__SEQCACHE") as Hashtable;
-                            if (cachedHash != null)
-                            {
-                                cachedHash[insertNode.GetChildData("ID").ToString()] = insertNode;
-                            }
 
                             if (config!=null && config.IsDeep)
                                 XmlInfoSet.SetDefaultsDeep(insertNode);
@@ -1387,6 +1379,14 @@ namespace XmlDbAdapter
 							// record.
 							insertNode = Owner.Insert(insertPoint,resolveLastItem==null?null:resolveLastItem.Name, insertNode, new Hashtable());
 
+                            // When the parent holds a cache under the field name plus
+                            // '__SEQCACHE', the stored record is added to it keyed by its ID string.
+                            Hashtable cachedHash = resolveLastItem == null ? null : insertPoint.GetChildData(resolveLastItem.Name + "__SEQCACHE") as Hashtable;
+                            if (cachedHash != null)
+                            {
+                                cachedHash[insertNode.GetChildData("ID").ToString()] = insertNode;
+                            }
+
 							ChangeSet updateRequest = new ChangeSet();
 							updateRequest.AddChange(ChangeType.Insert, path,expr, null, insertNode);
 							if(Owner.FireUpdates && EnableValidation)
@@ -1417,6 +1417,8 @@ namespace XmlDbAdapter
                                 if (config == null || (config != null && config.FireEvents))
                                     ret1 = Owner.RaiseEvent(ignoreWarnings, ((IProvidesSchema)insertNode).Schema.FindElement(((IProvidesSchema)insertNode).SchemaElementName).ChangeEvent,
                                         ((IProvidesSchema)insertNode).SchemaElementName, expr2.ToString(true), new XmlInfoSet(((IProvidesSchema)insertNode).Schema, ((IProvidesSchema)insertNode).SchemaElementName), ref newData);
+                                if (ret1 != null && !ret1.Successful)
+                                    return ret1;
                             }
 						}
 						catch(Exception)
@@ -1509,19 +1511,19 @@ namespace XmlDbAdapter
 						action = "Delete item at ";
 					if(ActionType == CrudActionTypes.Update)
 						action = "Update item at ";
-					return action + CType.Name;
+					return action + CType.Name.Substring(ActionType.ToString().Length);
 				}
 			}
 
 			/// <summary>
-			/// Joins the enum name and the type name, e.g. 'InsertOrder', so each action type and
-			/// schema type pair gets its own name.
+			/// The argument type's name, which joins the enum name and the type name, e.g.
+			/// 'InsertOrder', so each action type and schema type pair gets its own name.
 			/// </summary>
 			public string Name
 			{
 				get
 				{
-					return ActionType.ToString() + CType.Name;
+					return CType.Name;
 				}
 			}
 
@@ -1564,8 +1566,7 @@ namespace XmlDbAdapter
 		/// <summary>
 		/// When AutoSave is set, asks the host for a timer of AutoSaveMinutes * 60, so the default
 		/// 3 gives 180. User settings can separately enable the local autoSaveTimer and set its
-		/// Interval, which a Windows Forms timer takes in milliseconds, from AutoSaveMinutes as
-		/// given.
+		/// Interval, in milliseconds, from their AutoSaveMinutes.
 		/// </summary>
 		private void SetUpAutoSave()
 		{
@@ -1577,7 +1578,7 @@ namespace XmlDbAdapter
 				if(userSettings.AutoSaveOverride)
 					autoSaveTimer.Enabled = userSettings.AutoSave;
 				if(userSettings.AutoSaveMinutesOverride)
-					autoSaveTimer.Interval = (int)userSettings.AutoSaveMinutes;
+					autoSaveTimer.Interval = (int)(userSettings.AutoSaveMinutes * 60000);
 			}
 		}
 
@@ -1633,7 +1634,7 @@ namespace XmlDbAdapter
 		[PropertyNonSerialized] public object UserSettings
 		{
 			get {return userSettings;}
-			set {userSettings = (XmlFileDbUserSettings)value;userSettings = new XmlFileDbUserSettings();this.SetUpAutoSave();}
+			set {userSettings = (XmlFileDbUserSettings)value;this.SetUpAutoSave();}
 		}
 		#endregion
 		
@@ -1783,6 +1784,8 @@ namespace XmlDbAdapter
 						CPathExpression newPath = xpath.Clone();
 						newPath.AddPath(ef.ID);
 						StartSearch(cookie, val1[ef.ID] as XmlSequence, sink, expr, ref index, ref bookmark, highPrio, startAt, ref itemsToReturn, ref scanned, newPath);
+						if(itemsToReturn==0)
+							return;
 					}
 				}
 				if(match)
@@ -1801,16 +1804,16 @@ namespace XmlDbAdapter
 					result1.Path = xpath.ToString(true);
 					
 					index++;
-					// index counts every hit; only hits past startAt are sent, and the walk stops
-					// returning results once the budget reaches zero.
+					// index counts every hit; only hits past startAt are sent, the bookmark follows
+					// the last hit sent, and the walk stops once the budget reaches zero.
 					if(index > startAt && itemsToReturn>0)
 					{
 						sink.AppendResult(cookie, result1);
 						itemsToReturn--;
+						bookmark = index;
 						if(itemsToReturn==0)
 							return;
 					}
-					bookmark = index;
 				}
 			}
 		}
@@ -1861,13 +1864,45 @@ namespace XmlDbAdapter
         object upgradeFieldValueTemp;
         #region Apply Upgrade Stuffs
 
+        /// <summary>
+        /// Types the loaded tree with the database schema, runs the upgrade script through the host
+        /// and then applies each field upgrade to every record of its type.
+        /// </summary>
         private XmlInfoSet ApplyUpgrade(XmlInfoSet iset, string moniker, string script, FieldUpgradePathDef fieldUpgrades)
         {
+            iset.Schema = GetDatabaseSchema(); iset.SchemaElementName = GetRootType();
+            XmlInfoSet.ApplySchema(iset, iset.Schema.FindElement(iset.SchemaElementName), false, true);
+            if (!string.IsNullOrEmpty(script))
+            {
+                string output = null;
+                ActionReturn ar = host.RunScript(null, script, this, "/", iset, false, new string[0], ref output, null);
+                if (ar != null && !ar.Successful)
+                    throw new ApplicationException("The upgrade script failed: " + output);
+            }
+            if (fieldUpgrades != null)
+                foreach (FieldUpgradePathDef.FieldUpgradeDef field in fieldUpgrades.FieldUpgrades)
+                    TraverseUpgrade(iset, field);
             return iset;
         }
 
+        /// <summary>
+        /// Sets FieldName of every TypeName record to NewValue, read through comp_PropertyGetter
+        /// with 'value' standing for the field's old value; a NewValue that names nothing is
+        /// taken as the literal value.
+        /// </summary>
         private void TraverseUpgrade(XmlInfoSet iset, FieldUpgradePathDef.FieldUpgradeDef field)
         {
+            if (iset.SchemaElementName == field.TypeName)
+            {
+                upgradeFieldValueTemp = iset[field.FieldName];
+                iset[field.FieldName] = comp_PropertyGetter(field.NewValue) ?? field.NewValue;
+            }
+            foreach (DictionaryEntry de in iset.GetDictionaryEnumerable())
+                if (de.Value is XmlInfoSet)
+                    TraverseUpgrade((XmlInfoSet)de.Value, field);
+                else if (de.Value is XmlSequence)
+                    foreach (XmlInfoSet child in (XmlSequence)de.Value)
+                        TraverseUpgrade(child, field);
         }
 
 
@@ -2022,13 +2057,13 @@ namespace XmlDbAdapter
         }
 
         /// <summary>
-        /// Walks the tree from dataStore, descending into child nodes and into every item of child
-        /// sequences and adding up what the recursive calls return; primitive values are not
-        /// descended into and a null node gives 0.
+        /// Walks the tree from dataStore, counting each node and descending into child nodes and into
+        /// every item of child sequences; primitive values are not descended into and a null node
+        /// gives 0.
         /// </summary>
         private long CountRecords(IDataSourceNode node)
         {
-            long ret = 0;
+            long ret = (node != null) ? 1 : 0;
             if (node != null)
             {
                 foreach (DictionaryEntry ds in node.GetDictionaryEnumerable())

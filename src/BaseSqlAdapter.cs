@@ -255,16 +255,9 @@ namespace XmlDbAdapter
 
         class SqlTxn : Radeo.Utilities.Utility.ITxnEnlist
         {
-            BaseSqlAdapter owner;
             public IDbTransaction Txn;
 
             public SqlTxn(BaseSqlAdapter owner)
-            {
-                this.owner = owner;
-                Begin();
-            }
-
-            void Begin()
             {
                 IDbConnection conn = owner.CreateConnection(owner.GetConnectionString());
                 conn.Open();
@@ -288,8 +281,6 @@ namespace XmlDbAdapter
             public void Prepare() { }
             public void Commit() { End(true); }
             public void Abort() { End(false); }
-            public void CommitAndContinue() { End(true); Begin(); }
-            public void AbortAndContinue() { End(false); Begin(); }
         }
 
         internal void LogCommand(IDbCommand cmd)
@@ -447,7 +438,7 @@ namespace XmlDbAdapter
         }
 
         /// <summary>
-        /// Record-number fields (counters and external IDs) carry the record's _RecID.
+        /// External-ID fields carry the record's number, its _RecID.
         /// </summary>
         internal void FillInReferenceNumbers(XmlSequence seq)
         {
@@ -455,14 +446,10 @@ namespace XmlDbAdapter
             {
                 object recID = node.GetChildData("_RecID");
                 ComplexType ctype = node.Schema == null ? null : node.Schema.FindElement(node.SchemaElementName);
-                if (recID == null || ctype == null)
-                    continue;
-                if (ctype.CounterFields != null)
-                    foreach (string f in ctype.CounterFields)
-                        node.InternalSet(f, recID);
-                foreach (ElementField f in ctype.Fields.Values)
-                    if (f.SpecialField == ElementField.SpecialFieldOptions.ExternalID)
-                        node.InternalSet(f.Name, recID);
+                if (recID != null && ctype != null)
+                    foreach (ElementField f in ctype.Fields.Values)
+                        if (f.SpecialField == ElementField.SpecialFieldOptions.ExternalID)
+                            node.InternalSet(f.Name, recID);
             }
         }
 
@@ -668,7 +655,7 @@ namespace XmlDbAdapter
 
         /// <summary>
         /// Appends the INSERT of node's primitive values plus its Parent_ column and returns its
-        /// parameters. Link record numbers and autonumbers come from nextValues, name to scalar SQL.
+        /// parameters. Link record numbers come from nextValues, parameter name to scalar SQL.
         /// </summary>
         protected List<IDbDataParameter> ConstructInsertRecordSql(CPathExpression path, IDataSourceNode node, ComplexType ctype, StringBuilder insert, string tName, ref string fName, string pMatchPath, ref string node_recid, object x, Hashtable nextValues)
         {
@@ -684,21 +671,15 @@ namespace XmlDbAdapter
                 vals.Append("," + AddParam(sqlParams, f.PrimitiveDataType, e.Value));
                 string link = string.IsNullOrEmpty(f.ForeignLink) ? "" : GenerateForeignLinkSelect(f, e.Value.ToString(), null);
                 if (link != "")
-                    AddNextValue(nextValues, cols, vals, f.Name + SqlDbAdmin.ForeignTableLinkFieldSuffix, link);
+                {
+                    string name = "n" + nextValues.Count;
+                    nextValues[name] = link;
+                    cols.Append(",[" + f.Name + SqlDbAdmin.ForeignTableLinkFieldSuffix + "]");
+                    vals.Append(",@" + name);
+                }
             }
-            foreach (ElementField f in ctype.Fields.Values)
-                if (f.SpecialField == ElementField.SpecialFieldOptions.AutoPK && node.GetChildData(f.Name) == null)
-                    AddNextValue(nextValues, cols, vals, f.Name, "select coalesce(max([" + f.Name + "]),0)+1 from [" + tName + "]");
             insert.Append("INSERT INTO [" + tName + "] (" + cols + ") VALUES (" + vals + ")");
             return sqlParams;
-        }
-
-        void AddNextValue(Hashtable nextValues, StringBuilder cols, StringBuilder vals, string column, string sql)
-        {
-            string name = "n" + nextValues.Count;
-            nextValues[name] = sql;
-            cols.Append(",[" + column + "]");
-            vals.Append(",@" + name);
         }
 
         /// <summary>
@@ -800,6 +781,11 @@ namespace XmlDbAdapter
             fireEvents = fireEvents && FireEvents;
             ComplexType ctype = node.Schema.FindElement(node.SchemaElementName);
             ActionReturn ret = null;
+            // Each counter field takes the next number of its column, before validation needs it.
+            if (ctype.CounterFields != null)
+                foreach (string f in ctype.CounterFields)
+                    if (node.GetChildData(f) == null)
+                        node.InternalSet(f, Convert.ToInt32(RunSqlGet("select coalesce(max([" + f + "]),0)+1 as N from [" + GetTableName(ctype.Name) + "]")["N"]));
             if (fireEvents)
             {
                 ret = helper.PreInsertProcessing(path, ref node, ignoreWarnings);

@@ -516,6 +516,8 @@ namespace SaxdaAPI
         /// <summary>Converts value to target (text to the field type, numbers between types); null stays null.</summary>
         public static object ChangeType(object value, Type target)
         {
+            if (value is CPathLiteralConstant)
+                value = ((CPathLiteralConstant)value).Lit;
             if (value == null || target.IsInstanceOfType(value))
                 return value;
             if (target.IsEnum)

@@ -53,6 +53,7 @@ using System.Windows.Forms;
 using System.Xml;
 using Utility = Radeo.Utilities.Utility;
 using SaxdaAPI;
+using AppSharp.XAML;
 
 namespace Host
 {
@@ -96,6 +97,8 @@ namespace Host
                 host = new QueryEngineHost(config);
                 Dialogs.Start(config.Answers);
                 comp = config.Build(FindType(config.Component.GetAttribute("type")), config.Component);
+                if (comp is IXAMLItem)
+                    ((IXAMLItem)comp).FinishedSetup(host);
                 if (config.UserSettings != null)
                     ((ISupportsUserSettings)comp).UserSettings = config.Build(((ISupportsUserSettings)comp).UserSettingsType, config.UserSettings);
                 if (comp is ITransactionLog)

@@ -16,8 +16,10 @@ using SaxdaAPI;
 
 namespace Host
 {
-    class QueryEngineHost : IQueryEngineHost
+    class QueryEngineHost : IQueryEngineHost, IServiceProvider
     {
+        public object GetService(Type serviceType) { return serviceType == typeof(IQueryEngineHost) ? this : null; }
+
         readonly HostConfig config;
         readonly List<KeyValuePair<DateTime, EventHandler>> timers = new List<KeyValuePair<DateTime, EventHandler>>();
         public volatile bool Trace;

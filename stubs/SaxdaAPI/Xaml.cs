@@ -15,6 +15,8 @@ namespace AppSharp.XAML
     /// <summary>A component the host builds from its markup.</summary>
     public interface IXAMLItem
     {
+        /// <summary>Called by the host once the item's members are set; the provider serves the IQueryEngineHost.</summary>
+        void FinishedSetup(IServiceProvider host);
     }
 
     public static class Compiler

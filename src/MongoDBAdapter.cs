@@ -221,9 +221,10 @@ namespace XmlDbAdapter
                 // never stamped, are therefore not returned.
                 foreach (BsonDocument rec in GetMongoCollection(collectionName).Find(Query.LT("__ServerStart", ServerStartDate)))
                 {
-                    // Only records that still carry a transaction owner seed recovery. Committed
-                    // records with a null owner are not used to form a group.
-                    string txnOwner = rec["__Owner"].IsBsonNull ? null : rec["__Owner"].AsString;
+                    // Records that still carry a transaction owner, or else a lock (the commit
+                    // phases clear the owner first), seed recovery; other records form no group.
+                    BsonValue txnStamp = rec.GetValue("__Owner", BsonNull.Value).IsBsonNull ? rec.GetValue("__Locked", BsonNull.Value) : rec["__Owner"];
+                    string txnOwner = txnStamp.IsBsonNull ? null : txnStamp.AsString;
 
                     if (txnOwner != null)
                     {
@@ -1035,9 +1036,9 @@ namespace XmlDbAdapter
                     }
 
                     // Deep searches match by prefix on the stored path text. /Customers[ID=a]
-                    // gives "^Customers|a/", which matches that customer and every record stored
-                    // beneath it, such as "Customers|a/Orders|b/".
-                    queries.Add(Query.Matches("_Path", new BsonRegularExpression("^" + strPath)));
+                    // gives "^Customers\|a/", which matches that customer and every record stored
+                    // beneath it, such as "Customers|a/Orders|b/"; a step without ID matches any ID.
+                    queries.Add(Query.Matches("_Path", new BsonRegularExpression("^" + System.Text.RegularExpressions.Regex.Escape(strPath).Replace(@"\|/", @"\|[^/]*/"))));
 
                     CPathPredicate pred;
 
@@ -1050,9 +1051,9 @@ namespace XmlDbAdapter
                         pred = forPath.Pred;
                     }
 
-                    // If the last step, or the root predicate when there is no step, carries an
-                    // ID, the record must also have that ID, stored as a Guid.
-                    if (pred.GetValue("ID") != null)
+                    // A step's ID is in the prefix already. If the root predicate of a path
+                    // without steps carries an ID, the record must have that ID, stored as a Guid.
+                    if (forPath.GetLastPathItem() == null && pred.GetValue("ID") != null)
                         queries.Add(Query.EQ("ID", BsonValue.Create(new Guid(pred.GetValue("ID") + ""))));
                 }
                 else
@@ -1117,11 +1118,11 @@ namespace XmlDbAdapter
                 {
                     if (onlyGetTxnRec)
                     {
-                        // Only this transaction's update clones are selected. PerformUpdate uses
-                        // this so that the $set reaches the clone and never the committed
-                        // original.
+                        // Only this transaction's own records (update clones and inserts) are
+                        // selected. PerformUpdate uses this so that the $set never reaches the
+                        // committed original.
                         IMongoQuery tQuery =
-                                        Query.EQ("__ModifiedBy", transactionID);
+                                        Query.EQ("__Owner", transactionID);
                         queries.Add(tQuery);
 
                     }
@@ -1446,7 +1447,7 @@ namespace XmlDbAdapter
 
                 // A path that names one record by ID, outside backlink and descendant searches,
                 // returns that record itself when exactly one matched.
-                if (path.GetLastPathItem().GetIDPredicate() != null && !requestDetails.GetBackLinks && !requestDetails.GetDescendents &&
+                if (path.GetLastPathItem() != null && path.GetLastPathItem().GetIDPredicate() != null && !requestDetails.GetBackLinks && !requestDetails.GetDescendents &&
                     result.Count == 1)
                 {
                     response.Result = result.ItemAt(1) as IDataSourceNode;
@@ -1554,7 +1555,7 @@ namespace XmlDbAdapter
 
                     if (path.GetLastPathItem() == null)
                     {
-                        path.Pred = requestDetails.GetDescendentsPredicate;
+                        path.Pred = requestDetails.GetDescendentsPredicate ?? new CPathPredicate();
                     }
                     else
                     {
@@ -1680,7 +1681,7 @@ namespace XmlDbAdapter
                 // which checks locks on its own.
                 if (aggregate)
                 {
-                    return ProcessAggregation(txnID, response, ctype, coll, output, groupsFields, aggrFields, requestDetails);
+                    return ProcessAggregation(txnID, response, ctype, coll, output, groupsFields, aggrFields, requestDetails, path, deep);
                 }
 
 
@@ -1691,6 +1692,12 @@ namespace XmlDbAdapter
                 {
                     mongoRetFields.Add("__ReplacedBy");
                     mongoRetFields.Add("__Locked");
+                }
+
+                // Child counts look their rows up by ID.
+                if (multiFields.Count > 0 && !mongoRetFields.Contains("ID"))
+                {
+                    mongoRetFields.Add("ID");
                 }
 
                 dcur.SetFields(mongoRetFields.ToArray());
@@ -1833,7 +1840,7 @@ namespace XmlDbAdapter
                                     // pointed at this row's ID and extended by the child name,
                                     // then counted in a fresh snapshot session. A row with ID x
                                     // and child "Orders" gets the count of …[ID=x]/Orders.
-                                    CPathExpression cpath = path.Clone();
+                                    CPathExpression cpath = deep ? CPathExpression.Compile("/" + tab["_Path"].ToString().Replace("|", "[ID=").Replace("/", "]/").TrimEnd('/')) : path.Clone();
 
                                     cpath.GetLastPathItem().GetPredicate().Replace("ID", rec["ID"].AsGuid.ToString());
                                     cpath.AddPath(fieldName);
@@ -1947,7 +1954,7 @@ namespace XmlDbAdapter
             /// Groups containing any locked record make the method return false so the caller
             /// retries. Paging is applied in memory afterwards.
             /// </summary>
-            private bool ProcessAggregation(string txnID, QuerySource.QueryResponse response, Schema.ComplexType ctype, MongoCollection<BsonDocument> coll, XmlSequence output, List<string> groupFields, List<FieldReference> aggrFields, QuerySource.QueryRequestDetails requestDetails)
+            private bool ProcessAggregation(string txnID, QuerySource.QueryResponse response, Schema.ComplexType ctype, MongoCollection<BsonDocument> coll, XmlSequence output, List<string> groupFields, List<FieldReference> aggrFields, QuerySource.QueryRequestDetails requestDetails, CPathExpression path, bool deep)
             {
                 /* Set up group fields */
 
@@ -2043,8 +2050,8 @@ namespace XmlDbAdapter
                 projExpr.Add("__Locked", 1);
 
                 // The match stage uses the same location, visibility and predicate filter as a
-                // normal, non-deep read of the request path.
-                IMongoQuery ourQuery = PathToQuery(ctype, txnID, requestDetails.Path, false, false, requestDetails);
+                // normal read of the prepared path (deep for descendants and back-links).
+                IMongoQuery ourQuery = PathToQuery(ctype, txnID, path, deep, false, requestDetails);
 
                 var pipeline = new BsonArray();
 
@@ -2276,6 +2283,12 @@ namespace XmlDbAdapter
                         // Under a transaction, the record is written uncommitted and owned by it,
                         // and stays invisible to others until ApplyInserts commits it.
                         AddInsertTransactionFields(txnStart, txnID, document);
+                    }
+                    else
+                    {
+                        // Without a transaction the record is committed at once.
+                        document.Add(TxnFields.Committed, true);
+                        document.Add(TxnFields.Owner, BsonNull.Value);
                     }
 
                     // The parent path gains the new record's ID, so /Customers[ID=a]/Orders

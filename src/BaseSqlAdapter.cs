@@ -152,8 +152,6 @@ namespace XmlDbAdapter
             if (Config.DatabaseSchema == null && !string.IsNullOrEmpty(DatabaseSchemaRef))
                 Config.DatabaseSchema = host.Resolve(DatabaseSchemaRef) as Schema;
             Schema schema = Config.GetDatabaseSchema(host);
-            if (schema == null)
-                throw new ApplicationException("The SQL adapter has no schema");
             if (Config.RootName == null)
                 Config.RootName = schema.Root.Name;
             helper = new Helper(host, true, true, FireEvents, FireEvents, this);
@@ -165,8 +163,6 @@ namespace XmlDbAdapter
             admin.Adapter = this;
             admin.TablePrefix = TablePrefix;
             admin.SchemaReference = DatabaseSchemaRef;
-            admin.Server = Server;
-            admin.DbName = Database;
             admin.OnLoadComplete(host);
             bool newDb;
             admin.CheckForUpgrades(NewConnection(), schema, out newDb);
@@ -248,9 +244,7 @@ namespace XmlDbAdapter
 
         SqlTxn ActiveTxn()
         {
-            if (!Radeo.Utilities.Utility.CurrentTransaction.Enabled || !Radeo.Utilities.Utility.CurrentTransaction.HasEnlistment(typeof(SqlTxn)))
-                return null;
-            return Radeo.Utilities.Utility.CurrentTransaction.GetEnlistment(typeof(SqlTxn)) as SqlTxn;
+            return Radeo.Utilities.Utility.CurrentTransaction.Enabled ? Radeo.Utilities.Utility.CurrentTransaction.GetEnlistment(typeof(SqlTxn)) as SqlTxn : null;
         }
 
         class SqlTxn : Radeo.Utilities.Utility.ITxnEnlist
@@ -402,6 +396,8 @@ namespace XmlDbAdapter
             foreach (Hashtable row in rows)
             {
                 XmlInfoSet node = ctype == null ? new XmlInfoSet() : new XmlInfoSet(ctype.OwnerSchema, ctype.Name, 0);
+                if (ctype != null && ctype.FindField("Flag") == null)
+                    row.Remove("Flag"); // of a joined __PX row
                 node.SetBulk(row);
                 seq.Add(node);
             }
@@ -893,9 +889,14 @@ namespace XmlDbAdapter
         }
 
         /// <summary>
-        /// Copies the subtree of source at path into the database, record by record.
+        /// Copies the subtree of source at path into the database, record by record, in one transaction.
         /// </summary>
         internal void InsertDeep(CPathExpression path, XmlFileDb source)
+        {
+            SaxdaAPI.Utility.TryTransaction(() => { InsertDeepRecords(path, source); return null; });
+        }
+
+        void InsertDeepRecords(CPathExpression path, XmlFileDb source)
         {
             IDataSourceNode node = path.GetLastPathItem() == null ? source.GetDataStore() : host.RunSnapshotQueryNode(source.StartSession(), path);
             UpdateDetails config = new UpdateDetails();
@@ -924,26 +925,52 @@ namespace XmlDbAdapter
         }
 
         /// <summary>
-        /// Reads the records at path with all their descendants into target.
+        /// Reads the records at path with all their descendants into target; the root path reads
+        /// every child list of the root.
         /// </summary>
         internal void QueryDeep(CPathExpression path, XmlFileDb target)
         {
+            if (path.GetLastPathItem() == null)
+            {
+                foreach (ElementField f in Config.GetDatabaseSchema(host).Root.GetNonPrimitiveFields())
+                {
+                    XmlSequence seq = QueryDeepAt(CPathExpression.Compile("/" + f.Name));
+                    if (f.Sequence || seq.Count > 0)
+                        target.GetDataStore().InternalSet(f.Name, f.Sequence ? seq : seq[0]);
+                }
+                return;
+            }
+            UpdateDetails config = new UpdateDetails();
+            config.IsDeep = true;
+            CPathExpression parent = path.Clone();
+            parent.GetLastPathItem().ClearPredicates();
+            foreach (IDataSourceNode node in QueryDeepAt(path))
+                target.StartSession().InsertAction.ExecuteInsert(parent.ToString(), node, new string[0], false, config);
+        }
+
+        XmlSequence QueryDeepAt(CPathExpression path)
+        {
             SaxdaAPI.Synchronizer.TransferConfig config = new SaxdaAPI.Synchronizer.TransferConfig();
             config.SourcePath = path;
-            IDataSourceSequence seq = new SqlQuerySession.DeepQueryProcessor(this).Query(new SqlQuerySession(this), path, config, true);
-            foreach (IDataSourceNode node in seq)
-            {
-                if (path.GetLastPathItem() == null)
-                    target.SetRoot((XmlInfoSet)node);
-                else
+            XmlSequence seq = (XmlSequence)new SqlQuerySession.DeepQueryProcessor(this).Query(new SqlQuerySession(this), path, config, true);
+            RemoveInternalColumns(seq);
+            return seq;
+        }
+
+        /// <summary>
+        /// Drops the _RecID, Parent_ and link __RecID columns from the nodes and their children.
+        /// </summary>
+        static void RemoveInternalColumns(IEnumerable nodes)
+        {
+            foreach (XmlInfoSet node in nodes)
+                foreach (DictionaryEntry e in new ArrayList((ICollection)node.GetDictionaryEnumerable()))
                 {
-                    UpdateDetails config2 = new UpdateDetails();
-                    config2.IsDeep = true;
-                    CPathExpression parent = path.Clone();
-                    parent.GetLastPathItem().ClearPredicates();
-                    target.StartSession().InsertAction.ExecuteInsert(parent.ToString(), node, new string[0], false, config2);
+                    string name = e.Key.ToString();
+                    if (name == "_RecID" || name.StartsWith("Parent_") || name.EndsWith(SqlDbAdmin.ForeignTableLinkFieldSuffix))
+                        node.Remove(name);
+                    else if (e.Value is IDataSource)
+                        RemoveInternalColumns(e.Value as IEnumerable ?? new object[] { e.Value });
                 }
-            }
         }
         #endregion
     }

@@ -173,11 +173,11 @@ namespace XmlDbAdapter
 					using (IDbCommand cmd = CreateCommand("", conn, GetCurrentTxn()))
 					{
 						AddScalarParameters(cmd, nextValues, parameters, -1);
-						cmd.CommandText = insert + "; SELECT CAST(SCOPE_IDENTITY() AS int)";
+						cmd.CommandText = insert + "; SELECT SCOPE_IDENTITY()";
 						foreach (IDbDataParameter p in parameters)
 							cmd.Parameters.Add(p);
 						LogCommand(cmd);
-						object id = cmd.ExecuteScalar();
+						int id = Convert.ToInt32(cmd.ExecuteScalar());
 						cmd.Parameters.Clear();
 						parameters.Clear();
 						cmd.CommandText = CreatePathIndexInsertSql(path, node, parameters);

@@ -1065,7 +1065,7 @@ namespace XmlDbAdapter {
 							if (table.Name != this.GetTableName( "_CelSystem" ) && table.Name != this.GetTableName( "_SessionInfo" )) {
 								// identity_insert lets the copy keep the old _RecID values, which
 								// other tables' Parent_ and __RecID columns refer to.
-								AddSql( output, "set identity_insert [tmp_" + table.Name + "] on" );
+								if (table.Fields.Exists( f => f.Identity )) AddSql( output, "set identity_insert [tmp_" + table.Name + "] on" );
 								sql = "";
 								// If several unique indexes remain, the last one in the list is
 								// used to remove duplicates.
@@ -1092,7 +1092,7 @@ namespace XmlDbAdapter {
 								}
 
 								AddSql( output, "insert into [tmp_" + table.Name + "] (" + sql + ") select " + sql + " from [" + table.Name + "] " );
-								AddSql( output, "set identity_insert [tmp_" + table.Name + "] off" );
+								if (table.Fields.Exists( f => f.Identity )) AddSql( output, "set identity_insert [tmp_" + table.Name + "] off" );
 							}
 							// The old table is dropped and tmp_<name> takes its place, so its
 							// indexes and constraints must be created again; Prune ensured this by
@@ -2195,6 +2195,8 @@ namespace XmlDbAdapter {
 		} // CheckForUpgrades
 
 		private void UpgradeDbButton_Click( object sender, EventArgs e ) {
+			bool newDatabase;
+			CheckForUpgrades( GetConnection(), host.Resolve( SchemaReference ) as Schema, out newDatabase );
 		}
 
 		protected override void Dispose( bool disposing ) {

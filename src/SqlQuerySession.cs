@@ -1107,7 +1107,7 @@ namespace XmlDbAdapter
                     hintName = "nolock";
                     break;
                 case QueryRequestDetails.LockHint.PageLock:
-                    hintName = "pagelock";
+                    hintName = "paglock";
                     break;
                 case QueryRequestDetails.LockHint.ReadCommitted:
                     hintName = "readcommitted";
@@ -1503,8 +1503,8 @@ namespace XmlDbAdapter
             if (!owner.GetSupportedFeatures().SupportsScalarSubQueries)
                 comparer = " in ";
             string tblAlias = NewAlias(owner.GetTableName(complexType.Name));
-            string sql = "select %% from " + owner.GetTableName(complexType.Name) 
-                + " " + tblAlias + " where [" + EscapeIdentifier(foreignLinkField) + "__RecID] " + comparer + " (" + subSql + ")";
+            string sql = "select %% from [" + owner.GetTableName(complexType.Name) 
+                + "] " + tblAlias + " where [" + EscapeIdentifier(foreignLinkField) + "__RecID] " + comparer + " (" + subSql + ")";
             StringBuilder wherePart;
             List<IDbDataParameter> sqlParams = new List<IDbDataParameter>();
             // @where is the where clause used to filter the index table. we restart it and use a custom
@@ -2006,6 +2006,7 @@ namespace XmlDbAdapter
                     {
                         ActionReturn ret2 = new ActionReturn();
                         ret2.MergeResult = ActionReturn.MergeResultTypes.WasLocked;
+                        return ret2;
                     }
                     else
                     {

@@ -426,7 +426,8 @@ namespace XmlDbAdapter {
 							// copied, so a changed column otherwise starts empty in the rebuilt
 							// table.
 							if (field.State == ChangeStatus.Update) {
-								if (field.Type == "image" || field.Type == "timestamp") {
+								// ALTER COLUMN can neither add nor remove IDENTITY (a root change).
+								if (field.Type == "image" || field.Type == "timestamp" || field.Identity != ((TableDef.FieldDef)field.OldItem).Identity) {
 									// There is no conversion that can go directly between image and datetime, or image and nvarchar
 									tdef.Strategy = TableDef.StrategyType.SelectInto;
 								}
@@ -572,7 +573,7 @@ namespace XmlDbAdapter {
 					// marks the table Update.
 					if (tdef.DefaultContents != null && tdef.State == SqlDbAdmin.ChangeStatus.Same) {
 						int pos = 0;
-						if (((TableDef)tdef.OldItem).DefaultContents.Count != tdef.DefaultContents.Count) {
+						if (((TableDef)tdef.OldItem).DefaultContents == null || ((TableDef)tdef.OldItem).DefaultContents.Count != tdef.DefaultContents.Count) {
 							processed = true;
 						} else {
 							foreach (Hashtable h in tdef.DefaultContents) {
@@ -1874,6 +1875,7 @@ namespace XmlDbAdapter {
 				return;
 			}
 			string step = "Connecting to database";
+			string dbName = userSettings.OverrideDefaults ? userSettings.Database : DbName;
 			SqlConnection conn = null;
 			try {
 				// The empty entry between the two semicolons leaves the Database key out, so
@@ -1890,7 +1892,7 @@ namespace XmlDbAdapter {
 				string sql = null;
 				if (recreateDbCheck.Checked) {
 					step = "Dropping database";
-					sql = string.Format( "DROP DATABASE \"{0}\"", QuoteDbName( DbName ) );
+					sql = string.Format( "DROP DATABASE \"{0}\"", QuoteDbName( dbName ) );
 					cmd = new SqlCommand( sql, conn );
 					if (this.Adapter.GetSupportedFeatures().SupportsTimeout) {
 						cmd.CommandTimeout = UpgradeCommandTimeout;
@@ -1899,7 +1901,7 @@ namespace XmlDbAdapter {
 				}
 				if (createDbCheck.Checked) {
 					step = "Creating database on server";
-					sql = string.Format( "CREATE DATABASE \"{0}\"", QuoteDbName( DbName ) );
+					sql = string.Format( "CREATE DATABASE \"{0}\"", QuoteDbName( dbName ) );
 					cmd = new SqlCommand( sql, conn );
 					cmd.ExecuteNonQuery();
 				}

@@ -7,4 +7,5 @@ export MONO_IOMAP=all
 bash stubs/pg/start.sh
 bash stubs/mongod/start.sh
 dotnet build XmlDbAdapter.sln -nologo -v q
+bash stubs/SqlServer/start.sh
 xvfb-run -a dotnet test tests/XmlDbAdapter.Tests --no-build -nologo "$@"

@@ -60,7 +60,8 @@ namespace Host
             else if (fileDialog)
             {
                 fileName.Text = answer;
-                accept.PerformClick();
+                // Clicked after Tick returns, so a prompt it opens (overwrite?) gets its own Tick.
+                f.BeginInvoke((Action)accept.PerformClick);
             }
         }
 

@@ -191,7 +191,7 @@ namespace SqlServerStandIn
 				case "ALTER": case "DROP":
 					return new[] { "TABLE", "INDEX", "DATABASE" }.Contains(W(t, i + 1));
 				case "DELETE": case "UPDATE":
-					return W(t, i - 1) != "ON";
+					return W(t, i - 1) != "ON" || head == "SET"; // not ON DELETE/UPDATE of a foreign key, but after SET ... ON
 				case "SET":
 					return head != "UPDATE";
 				case "SELECT":

@@ -2,6 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// Host.exe processes share one virtual display; Windows Forms start-up fails now and then when many
+// start at once, so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace XmlDbAdapter.Tests
 {
     /// <summary>

@@ -1563,6 +1563,8 @@ namespace XmlDbAdapter
                     if (recid != -1)
                     {
                         node.Path = BaseSqlAdapter.ConstructPathFromPathIndexEntries(recid, sequencePIX);
+                        foreach (DictionaryEntry count in added) // the count subqueries ProcessFieldList left for each row
+                            node.InternalSet((string)count.Key, Convert.ToInt32(owner.RunSqlGet(((string)count.Value).Replace("***", recid.ToString()))["Column1"]));
                     }
                     backlinkresponse.Add(node);
                 }

@@ -207,7 +207,7 @@ namespace Host
                     Print(QueryEngineHost.Run(Comp<IQuerySourceSession>().StartSession(), CPathExpression.Compile(a[1]), request), request.RowsToReturn);
                     break;
                 case "transfer":
-                    Print(Comp<IQuerySourceSession>().StartSession().GetDeepQueryProcessor().PerformTransfer(
+                    Print(Comp<IQuerySourceSession>().StartSession().GetDeepQueryProcessor()?.PerformTransfer(
                         new Synchronizer.TransferConfig { SourcePath = CPathExpression.Compile(a[1]), TransferLongListsWithoutFilters = true }), -1);
                     break;
                 case "insert":

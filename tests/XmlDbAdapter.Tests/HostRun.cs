@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 
 // Host.exe processes share one virtual display; Windows Forms start-up fails now and then when many
 // start at once, so the test classes run one after another.
@@ -47,6 +49,18 @@ namespace XmlDbAdapter.Tests
                     p.Kill();
                 return output + err.Result;
             }
+        }
+
+        /// <summary>The printed records and sequences, in command order.</summary>
+        public static XElement[] Results(string output)
+        {
+            return XElement.Parse("<r>" + string.Concat(output.Split('\n').Where(l => l.StartsWith("<") || l.StartsWith(" "))) + "</r>").Elements().ToArray();
+        }
+
+        /// <summary>The given fields of each row, space-separated, rows joined by commas.</summary>
+        public static string Col(XElement seq, params string[] fields)
+        {
+            return string.Join(",", seq.Elements().Select(r => string.Join(" ", fields.Select(f => (string)r.Element(f)))));
         }
 
         private static string FindRoot()

@@ -52,17 +52,6 @@ namespace XmlDbAdapter.Tests
             return "insert /Customers <Customer><ID>" + id + "</ID><Name>" + name + "</Name>" + geo + "</Customer>";
         }
 
-        /// <summary>The printed records and sequences, in command order.</summary>
-        static XElement[] Results(string output)
-        {
-            return XElement.Parse("<r>" + string.Concat(output.Split('\n').Where(l => l.StartsWith("<") || l.StartsWith(" "))) + "</r>").Elements().ToArray();
-        }
-
-        /// <summary>The given fields of each row, space-separated, rows joined by commas.</summary>
-        static string Col(XElement seq, params string[] fields)
-        {
-            return string.Join(",", seq.Elements().Select(r => string.Join(" ", fields.Select(f => (string)r.Element(f)))));
-        }
 
         [Fact]
         public void LoadConnectsAndReconcilesIndexes()
@@ -70,14 +59,14 @@ namespace XmlDbAdapter.Tests
             var h = Setup();
             string o = h.Run("m.config.xml", "timer", Customer(A, "Ann", "<_LocLongitude>1</_LocLongitude><_LocLatitude>1</_LocLatitude>"),
                 Customer(B, "Bob"), "query /Customers near=0,0 fields=Name", "features", "schema");
-            Assert.Equal("Ann", Col(Results(o)[0], "Name"));
+            Assert.Equal("Ann", HostRun.Col(HostRun.Results(o)[0], "Name"));
             Assert.Contains("GeoSpatialIndexing=true LocklessWrites=true", o);
             Assert.Contains("root Shop", o);
             // Restart without mapping and with another default sort: the 2d and old sort indexes are dropped.
             File.WriteAllText(h.File("m.schema.xml"), Schema.Replace("<Features SupportsMapping='true' />", "").Replace("'Name' Direction='Ascending'", "'Number' Direction='Descending'"));
             o = h.Run("m.config.xml", "timer", "query /Customers fields=Name", "query /Customers near=0,0");
             Assert.DoesNotContain("error: timer", o);
-            Assert.Equal("Bob,Ann", Col(Results(o)[0], "Name"));
+            Assert.Equal("Bob,Ann", HostRun.Col(HostRun.Results(o)[0], "Name"));
             Assert.Contains("error: Cannot perform geospatial query without mapping", o);
         }
 
@@ -87,7 +76,7 @@ namespace XmlDbAdapter.Tests
             var h = Setup();
             h.Run("m.config.xml", "timer", "begin", Customer(A, "Zed"));
             string o = h.Run("m.config.xml", "timer", Customer(B, "Zed"), "query /Customers fields=ID");
-            Assert.Equal(B, Col(Results(o)[0], "ID"));
+            Assert.Equal(B, HostRun.Col(HostRun.Results(o)[0], "ID"));
         }
 
         [Fact]
@@ -99,7 +88,7 @@ namespace XmlDbAdapter.Tests
                 { "__Locked", "T" }, { "__Operation", "COMMIT" }, { "__ServerStart", new DateTime(2000, 1, 1) } });
             // A transaction's reader waits for locks: the lock must be gone.
             string o = h.Run("m.config.xml", "timer", "begin", Customer(B, "New"), "query /Customers fields=Name");
-            Assert.Equal("New,Old", Col(Results(o)[0], "Name"));
+            Assert.Equal("New,Old", HostRun.Col(HostRun.Results(o)[0], "Name"));
         }
 
         [Fact]
@@ -120,16 +109,16 @@ namespace XmlDbAdapter.Tests
                 "query /Customers[ID=" + A + "] backlinks=Visit.Customer fields=Note",
                 "query /Customers geo=0,0,3,3 fields=Name",
                 "query /Customers near=5,5 fields=Name");
-            XElement[] r = Results(o);
+            XElement[] r = HostRun.Results(o);
             Assert.Equal("Ann", (string)r[0].Element("Name"));
-            Assert.Equal("Ann 2,Bob 1", Col(r[1], "Name", "Orders"));
-            Assert.Equal("Ink,Pen", Col(r[2], "Item"));
-            Assert.Equal("Ink", Col(r[3], "Item"));
-            Assert.Equal("Open 2,Shipped 3", string.Join(",", Col(r[4], "Status", "Qty").Split(',').OrderBy(x => x)));
-            Assert.Equal("2", Col(r[5], "Qty"));
-            Assert.Equal("v1", Col(r[6], "Note"));
-            Assert.Equal("Ann", Col(r[7], "Name"));
-            Assert.Equal("Bob,Ann", Col(r[8], "Name"));
+            Assert.Equal("Ann 2,Bob 1", HostRun.Col(r[1], "Name", "Orders"));
+            Assert.Equal("Ink,Pen", HostRun.Col(r[2], "Item"));
+            Assert.Equal("Ink", HostRun.Col(r[3], "Item"));
+            Assert.Equal("Open 2,Shipped 3", string.Join(",", HostRun.Col(r[4], "Status", "Qty").Split(',').OrderBy(x => x)));
+            Assert.Equal("2", HostRun.Col(r[5], "Qty"));
+            Assert.Equal("v1", HostRun.Col(r[6], "Note"));
+            Assert.Equal("Ann", HostRun.Col(r[7], "Name"));
+            Assert.Equal("Bob,Ann", HostRun.Col(r[8], "Name"));
         }
 
         [Fact]
@@ -146,9 +135,9 @@ namespace XmlDbAdapter.Tests
             Assert.Contains("failed: INSERR: A record with that value already exists", o);
             Assert.Contains("failed: The Name field is missing", o);
             Assert.Contains("failed: NoVisits: closed", o);
-            XElement[] r = Results(o);
-            Assert.Equal("Anna 1,Bob 2", Col(r[0], "Name", "Number"));
-            Assert.Equal("Open", Col(r[1], "Status"));
+            XElement[] r = HostRun.Results(o);
+            Assert.Equal("Anna 1,Bob 2", HostRun.Col(r[0], "Name", "Number"));
+            Assert.Equal("Open", HostRun.Col(r[1], "Status"));
             Assert.Equal("0,0,1", string.Join(",", r.Skip(2).Select(s => s.Elements().Count())));
         }
 
@@ -161,7 +150,7 @@ namespace XmlDbAdapter.Tests
                 "query /Customers fields=Name", "begin", "delete Customer /Customers[ID=" + C + "]",
                 "update /Customers[ID=" + A + "] <Customer><Name>Zoe</Name></Customer>", "query /Customers fields=Name", "abort",
                 "query /Customers fields=Name");
-            Assert.Equal("Anna,Cyd|Anna,Cyd|Zoe|Anna,Cyd", string.Join("|", Results(o).Select(s => Col(s, "Name"))));
+            Assert.Equal("Anna,Cyd|Anna,Cyd|Zoe|Anna,Cyd", string.Join("|", HostRun.Results(o).Select(s => HostRun.Col(s, "Name"))));
         }
     }
 }

@@ -29,7 +29,7 @@ namespace XmlDbAdapter.Tests
 
         public string File(string name) { return Path.Combine(Folder, name); }
 
-        /// <summary>Runs Host.exe on config (a file in Folder) with the given command lines.</summary>
+        /// <summary>Runs Host.exe on config (a file in Folder) with the given command lines; returns what it printed on standard output.</summary>
         public string Run(string config, params string[] commands)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Root, "stubs", "Host", "bin", "Host.exe") + "\" \"" + File(config) + "\"")
@@ -47,7 +47,8 @@ namespace XmlDbAdapter.Tests
                 string output = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(120000))
                     p.Kill();
-                return output + err.Result;
+                err.Wait();
+                return output;
             }
         }
 

@@ -160,9 +160,9 @@ namespace XmlDbAdapter
 				if (prntPath != "-1")
 				{
 					Hashtable hnf = RunSqlGet(prntPath);
-					if (hnf != null && hnf.Count == 0)
+					if (hnf.Count == 0)
 						throw new ApplicationException("The parent record cannot be found or is not accessible");
-					node_recid = (hnf == null) ? "-1" : hnf["NODERECID"].ToString();
+					node_recid = hnf["NODERECID"].ToString();
 				}
 				Hashtable nextValues = new Hashtable();
 				List<IDbDataParameter> parameters = ConstructInsertRecordSql(path, node, ctype, insert,

@@ -74,7 +74,7 @@ namespace Host
         public void ProcessUpdates(object sender, ChangeSet changes)
         {
             if (Trace)
-                Program.Out("changes: " + changes.Changes.Count);
+                Program.Out("changes: " + changes.Count);
         }
 
         public void VerifyWorkflowExclusion(Schema.ComplexType ctype, CPathExpression path, IDataSourceNode data)

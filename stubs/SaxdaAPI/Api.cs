@@ -118,7 +118,6 @@ namespace SaxdaAPI
     public interface IFileManager
     {
         string FileClassName { get; }
-        bool IsDirty { get; }
         string NewFile(bool useDefaultTemplate);
         FileOpenResult OpenMoniker(string moniker);
         FileSaveResult Save(string moniker);
@@ -303,7 +302,7 @@ namespace SaxdaAPI
 
         public void AddWarning(string title, string text, Exception ex)
         {
-            Warnings.Add(new ActionWarning { Title = title, Text = text, Exception = ex });
+            Warnings.Add(new ActionWarning { Title = title, Text = text });
             Successful = false;
         }
 
@@ -316,7 +315,6 @@ namespace SaxdaAPI
     public class ActionWarning
     {
         public string Title, Text;
-        public Exception Exception;
 
         public override string ToString()
         {
@@ -339,22 +337,14 @@ namespace SaxdaAPI
 
     public enum ChangeType { Clear, Images, Change, Insert, Delete, Create, Update }
 
-    /// <summary>Change records a component reports through IQueryEngineHost.ProcessUpdates.</summary>
+    /// <summary>Change records a component reports through IQueryEngineHost.ProcessUpdates; the stand-in counts them.</summary>
     public class ChangeSet
     {
-        public class Change
-        {
-            public ChangeType Type;
-            public string Path;
-            public CPathExpression Expression;
-            public IDataSourceNode OldData, NewData;
-        }
-
-        public List<Change> Changes { get; } = new List<Change>();
+        public int Count { get; private set; }
 
         public void AddChange(ChangeType type, string path, CPathExpression expr, IDataSourceNode oldData, IDataSourceNode newData)
         {
-            Changes.Add(new Change { Type = type, Path = path, Expression = expr, OldData = oldData, NewData = newData });
+            Count++;
         }
     }
 
@@ -380,7 +370,6 @@ namespace SaxdaAPI
 
     public interface ITextSearchable
     {
-        string[] Catalogs { get; }
         void StartSearch(object cookie, string catalogName, ITextSearchResultSink results, FullTextSearchExpression expr, ref object bookmark, int itemsToReturn, bool highPriority);
     }
 
@@ -433,8 +422,7 @@ namespace SaxdaAPI
     /// <summary>The editor offers the names found at Path as choices.</summary>
     public class InstanceReferenceAttribute : Attribute
     {
-        public string Path { get; }
-        public InstanceReferenceAttribute(string path) { Path = path; }
+        public InstanceReferenceAttribute(string path) { }
     }
 
     /// <summary>Multi-line text.</summary>
@@ -445,10 +433,8 @@ namespace SaxdaAPI
     /// <summary>The editor lists host objects of Type; the value resolves through IQueryEngineHost.Resolve.</summary>
     public class ObjectSourceAttribute : Attribute
     {
-        public Type Type { get; }
-        public object Filter { get; }
-        public ObjectSourceAttribute(Type type) : this(type, null) { }
-        public ObjectSourceAttribute(Type type, object filter) { Type = type; Filter = filter; }
+        public ObjectSourceAttribute(Type type) { }
+        public ObjectSourceAttribute(Type type, object filter) { }
     }
 
     /// <summary>After a change the host calls IRestartable.RestartOnPropertyChange(Rebuild).</summary>

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# The one test command: starts what the tests need (PostgreSQL for the SQL stand-ins, the MongoDB
-# stand-in), builds the solution and runs the xunit tests under Mono inside a virtual X display.
+# The one test command: starts what the tests need (PostgreSQL for the SQL stand-ins, the MongoDB and
+# SQL Server stand-ins), builds the solution and runs the xunit tests under Mono inside a virtual X display.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all

@@ -1966,7 +1966,8 @@ namespace XmlDbAdapter
 					paths.Add(up);
 				}
 			paths.Sort(new UpgradePathDef.UpgradeComparer());
-			XmlInfoSet iset = XmlFile.LoadFile(moniker);
+			Hashtable counters = new Hashtable();
+			XmlInfoSet iset = (XmlInfoSet)XmlFile.LoadFile(moniker, GetDatabaseSchema(), GetDatabaseSchema().FindElement(GetRootType()), false, counters);
 
             UpgradePathDef.Upgrade failedUpgrade = null;
             bool upgradeFailed = false;
@@ -2019,11 +2020,11 @@ namespace XmlDbAdapter
 
 			try
 			{
-				// The upgraded set is written with the current application version, and a save
-				// error is shown before being rethrown as an ApplicationException.
+				// The upgraded set is written with the current application version and the file's
+				// counters, and a save error is shown before being rethrown as an ApplicationException.
 				iset.Schema = GetDatabaseSchema(); iset.SchemaElementName = this.RootType;
 				
-				iset.WriteToFile(moniker, host.VersionInfo.AppVersion);
+				iset.WriteToFile(moniker, host.VersionInfo.AppVersion, counters);
 			}
 			catch(Exception ex)
 			{

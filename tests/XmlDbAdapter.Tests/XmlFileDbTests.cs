@@ -102,6 +102,8 @@ namespace XmlDbAdapter.Tests
             Assert.Contains("\ntrue\n", h.Run("x.config.xml", "upgrade shop.xml 0.9 1.1"));
             string file = File.ReadAllText(h.File("shop.xml"));
             Assert.True(file.Contains("AppVersion=\"1.1\"") && !file.Contains(">Open<"));
+            // The upgraded file keeps its counters: the next customer gets Number 3.
+            Assert.Contains("<Number>3</Number>", h.Run("x.config.xml", "open shop.xml", Cy, "query /Customers[ID=c3] fields=Number"));
         }
 
         [Fact]

@@ -1535,6 +1535,8 @@ namespace XmlDbAdapter
                     strSelect += ", _RecID";
             }
             sqlIndex += sql.Replace("%%", strSelect);
+            if (hasGroup)
+                sqlIndex += " group by " + string.Join(",", groupBys.ConvertAll(fld => "[" + EscapeIdentifier(fld) + "]"));
             List<XmlSequence> results = owner.RunSqlGetListMultiResult(null, sqlIndex, false);
 
             XmlSequence sequencePIX = results==null ? null : results[0];

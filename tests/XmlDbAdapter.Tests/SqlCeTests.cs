@@ -76,6 +76,7 @@ namespace XmlDbAdapter.Tests
                 "query /Customers[ID=" + A + "]/Orders fields=Group(Status),Sum(Qty)",
                 "query / descendants=Order[Qty>2] fields=Item sort=Item",
                 "query /Customers[ID=" + A + "] backlinks=Customer.Referrer fields=Name,Count(Orders)",
+                "query /Customers[ID=" + A + "] backlinks=Customer.Referrer fields=Group(Number),Count(Name)",
                 "transfer /Customers");
             XElement[] r = HostRun.Results(o);
             Assert.Equal("Bob", (string)r[0].Element("Name"));
@@ -86,8 +87,9 @@ namespace XmlDbAdapter.Tests
             Assert.Equal("Open 2,Shipped 5", string.Join(",", HostRun.Col(r[5], "Status", "Qty").Split(',').OrderBy(x => x)));
             Assert.Equal("Cap,Ink", HostRun.Col(r[6], "Item"));
             Assert.Equal("Bob 1,Cid 0", HostRun.Col(r[7], "Name", "Orders"));
+            Assert.Equal("2 1,3 1", string.Join(",", HostRun.Col(r[8], "Number", "Name").Split(',').OrderBy(x => x)));
             // SQL CE has no deep transfer: the session hands out no deep query processor.
-            Assert.Equal(8, r.Length);
+            Assert.Equal(9, r.Length);
         }
 
         [Fact]

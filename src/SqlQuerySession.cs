@@ -673,8 +673,11 @@ namespace XmlDbAdapter
         internal void AddWhere(CPathExpression origPath, CPathExpression currPath, CPathPredicate predicate, string tableAlias, QueryRequestDetails req, List<IDbDataParameter> sqlParams)
         {
             StringBuilder whereClause;
+            where = new StringBuilder(); // GenerateWhereClause appends the tag-list filter here
             GenerateWhereClause(currentType, origPath, currPath, predicate, tableAlias, req, sqlParams, out whereClause, false);
-            where = whereClause;
+            if (whereClause.Length > 0 && where.Length > 0)
+                whereClause.Append(" AND ");
+            where = whereClause.Append(where);
         }
 
         private void GenerateWhereClause(ComplexType whereType, CPathExpression origPath, CPathExpression currPath, CPathPredicate predicate, string tableAlias, QueryRequestDetails req, List<IDbDataParameter> sqlParams, out StringBuilder whereClause, bool allowID)

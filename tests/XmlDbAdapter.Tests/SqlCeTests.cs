@@ -16,7 +16,8 @@ namespace XmlDbAdapter.Tests
         const string Schema = @"<Schema Root='Shop' Version='1'>
   <Restriction ID='OrderStatus'><Enum ID='Shipped' SortValue='0' /><Enum ID='Open' SortValue='1' /></Restriction>
   <Type Name='Shop'><PrimaryKey Field1='ID' /><Field ID='ID' Type='System.String' Optional='true' />
-    <Field ID='Customers' ComplexType='Customer' Sequence='true' /><Field ID='Info' ComplexType='Info' /></Type>
+    <Field ID='Customers' ComplexType='Customer' Sequence='true' /><Field ID='Info' ComplexType='Info' />
+    <Field ID='Tags' ComplexType='Tag' Sequence='true' IsTagList='true' AssociatedTagsField='Assoc' /></Type>
   <Type Name='Customer' Counters='Number' DisplayExpression='Name' FLinkRefs='Customer.Referrer'>
     <PrimaryKey Field1='ID' /><Key Unique='true' Field1='Name' /><Sort ColumnID='Name' Direction='Ascending' />
     <Field ID='ID' Type='System.String' /><Field ID='Name' Type='System.String' /><Field ID='Number' Type='System.Int32' />
@@ -27,6 +28,9 @@ namespace XmlDbAdapter.Tests
     <Field ID='Qty' Type='System.Int32' Optional='true' /><Field ID='Status' Restriction='OrderStatus' Default='Open' Type='System.String' />
   </Type>
   <Type Name='Info'><PrimaryKey Field1='ID' /><Field ID='ID' Type='System.String' /><Field ID='Text' Type='System.String' /></Type>
+  <Type Name='Tag'><PrimaryKey Field1='ID' /><Field ID='ID' Type='System.String' /><Field ID='Name' Type='System.String' Optional='true' />
+    <Field ID='Target' Type='System.String' Optional='true' Special='TagReference' ForeignLink='/Tags' />
+    <Field ID='Tags' ComplexType='Tag' Sequence='true' IsTagList='true' AssociatedTagsField='Assoc' /><Field ID='Assoc' ComplexType='Tag' Sequence='true' /></Type>
 </Schema>";
 
         static HostRun Setup()
@@ -46,6 +50,10 @@ namespace XmlDbAdapter.Tests
             return "insert /Customers[ID=" + customer + "]/Orders <Order><Item>" + item + "</Item><Qty>" + qty + "</Qty><Status>" + status + "</Status></Order>";
         }
 
+
+        static string Tag(string id, string name) { return "insert /Tags <Tag><ID>" + id + "</ID><Name>" + name + "</Name></Tag>"; }
+
+        static string Assoc(string tag, string target) { return "insert /Tags[ID=" + tag + "]/Assoc <Tag><Target>x|/Tags[ID=" + target + "]</Target></Tag>"; }
 
         [Fact]
         public void LoadCreatesTheTablesAndUpgradesThemKeepingTheData()
@@ -77,7 +85,10 @@ namespace XmlDbAdapter.Tests
                 "query / descendants=Order[Qty>2] fields=Item sort=Item",
                 "query /Customers[ID=" + A + "] backlinks=Customer.Referrer fields=Name,Count(Orders)",
                 "query /Customers[ID=" + A + "] backlinks=Customer.Referrer fields=Group(Number),Count(Name)",
-                "transfer /Customers");
+                "transfer /Customers",
+                // Tag lists: Red's associated tags are Large and Round, Large's is Round.
+                Tag(A, "Red"), Tag(B, "Large"), Tag(C, "Round"), Assoc(A, B), Assoc(A, C), Assoc(B, C),
+                "query /Tags[ID=" + A + "]/Tags fields=Name sort=Name", "query /Tags[ID=" + A + "]/Tags[ID=" + B + "]/Tags fields=Name");
             XElement[] r = HostRun.Results(o);
             Assert.Equal("Bob", (string)r[0].Element("Name"));
             Assert.Equal("Ink", (string)r[1].Element("Item"));
@@ -88,8 +99,8 @@ namespace XmlDbAdapter.Tests
             Assert.Equal("Cap,Ink", HostRun.Col(r[6], "Item"));
             Assert.Equal("Bob 1,Cid 0", HostRun.Col(r[7], "Name", "Orders"));
             Assert.Equal("2 1,3 1", string.Join(",", HostRun.Col(r[8], "Number", "Name").Split(',').OrderBy(x => x)));
-            // SQL CE has no deep transfer: the session hands out no deep query processor.
-            Assert.Equal(9, r.Length);
+            // SQL CE has no deep transfer: the session hands out no deep query processor, so the tag-list results follow.
+            Assert.Equal("Large,Round|Round", HostRun.Col(r[9], "Name") + "|" + HostRun.Col(r[10], "Name"));
         }
 
         [Fact]
@@ -134,7 +145,7 @@ namespace XmlDbAdapter.Tests
         public void ReportsFeaturesResultSchemaAndSize()
         {
             string o = Setup().Run("sqlce.config.xml", "features", "schema", "size");
-            Assert.Contains("GeoSpatialIndexing=false LocklessWrites=false\nroot Shop\ntypes Shop Customer Order Info\n-1", o.Replace("\r", ""));
+            Assert.Contains("GeoSpatialIndexing=false LocklessWrites=false\nroot Shop\ntypes Shop Customer Order Info Tag\n-1", o.Replace("\r", ""));
         }
     }
 }

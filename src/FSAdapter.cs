@@ -60,7 +60,7 @@ namespace XmlDbAdapter
                 return;
             }
             schema= GetDatabaseSchema(Host);
-            rootType= GetDatabaseSchema(Host).Root.Name;
+            rootType= schema == null || schema.Root == null ? null : schema.Root.Name;
         }
 
         void ICeliumClient.OnLoadComplete(IQueryEngineHost ws)

@@ -463,7 +463,6 @@ namespace XmlDbAdapter
 					}
 					if(node is XmlSequence)
 					{
-						((XmlSequence)node).Parent = node;
 						((XmlSequence)node).Add(data);
 					}
 
@@ -1910,8 +1909,9 @@ namespace XmlDbAdapter
 		#region Check Upgrade stuffs
 		/// <summary>
 		/// Each dot-separated part is left-padded with zeros to five digits and the parts are
-		/// joined, so '1.2' becomes '0000100002', parsed as 100002, and '1.10' gives 100010, which
-		/// sorts above it. Null or empty gives 0; a part that is not digits makes double.Parse
+		/// joined, with missing parts up to four taken as zero, so '1.2' becomes
+		/// '00001000020000000000', parsed as 1000020000000000, '1.10' sorts above it and '1.2.3'
+		/// between them. Null or empty gives 0; a part that is not digits makes double.Parse
 		/// throw.
 		/// </summary>
 		private double GetDoubleVer(string ver)
@@ -1927,6 +1927,8 @@ namespace XmlDbAdapter
 					s2 = "0" + s2;
 				totalVer += s2;
 			}
+			for(int i = verParts.Length; i < 4; i++)
+				totalVer += "00000";
 			return double.Parse(totalVer, NumberFormatInfo.InvariantInfo);
 		}
 
@@ -1953,7 +1955,7 @@ namespace XmlDbAdapter
             backupButton.Tag = moniker;
             wiz.AddPage("CheckBackup", "File Backup", "Do you want to backup your file before the upgrade?", backupButton);
 
-            // Both versions go through the same padding, e.g. file version '1.2' gives 100002 for
+            // Both versions go through the same padding, e.g. file version '1.2' gives 1000020000000000 for
             // the comparison below.
             double fVer = GetDoubleVer(fileVer), appVerD = GetDoubleVer(appVer);
 
@@ -1976,8 +1978,8 @@ namespace XmlDbAdapter
             {
                 foreach (UpgradePathDef.Upgrade up in paths)
                 {
-                    // With a file at 100002, a step from '1.2' (100002) or later qualifies and one
-                    // from '1.1' (100001) does not; steps without help text are never applied.
+                    // With a file at '1.2', a step from '1.2' or later qualifies and one from '1.1'
+                    // does not; steps without help text are never applied.
                     if (up.DoubleVer >= fVer && up.UpgradeHelp != null && up.UpgradeHelp.Length > 0)
                     {
                         upgradeFound = true;
@@ -2006,9 +2008,10 @@ namespace XmlDbAdapter
 				this.Dirty = true;
 			}
 
-            // Because of the && the wizard is started only when an upgrade failed; cancelling it
-            // throws the cancel message, otherwise the error message below is thrown.
-            if(upgradeFailed && wiz.Start(host.GetMainWindow())==System.Windows.Forms.DialogResult.Cancel)
+            // The wizard shows the help, backup and result pages before anything is written;
+            // cancelling it throws the cancel message, and a failed upgrade then throws the error
+            // message below.
+            if(wiz.Start(host.GetMainWindow())==System.Windows.Forms.DialogResult.Cancel)
 			{
 				throw new ApplicationException("User cancelled upgrade process"); 
 			}
@@ -2022,7 +2025,7 @@ namespace XmlDbAdapter
 			{
 				// The upgraded set is written with the current application version and the file's
 				// counters, and a save error is shown before being rethrown as an ApplicationException.
-				iset.Schema = GetDatabaseSchema(); iset.SchemaElementName = this.RootType;
+				iset.Schema = GetDatabaseSchema(); iset.SchemaElementName = GetRootType();
 				
 				iset.WriteToFile(moniker, host.VersionInfo.AppVersion, counters);
 			}

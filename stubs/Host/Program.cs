@@ -300,6 +300,11 @@ namespace Host
                     break;
                 case "schema":
                     Schema schema = ResultSchema(out rootType);
+                    if (schema == null)
+                    {
+                        Out("none");
+                        break;
+                    }
                     Out("root " + rootType);
                     Out("types " + string.Join(" ", schema.ElementDefinitions.Keys.Cast<string>()));
                     break;

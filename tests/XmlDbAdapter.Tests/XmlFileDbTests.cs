@@ -58,8 +58,10 @@ namespace XmlDbAdapter.Tests
         [Fact]
         public void WritesCheckFieldsApplyDefaultsRaiseEventsAndCascade()
         {
-            var h = Setup("<DocumentRootFolder path='true'>docs</DocumentRootFolder>", "<event name='CustomerAdded' do='cancel'>No new customers</event><event name='OrderRemoved' do='log' />");
-            File.WriteAllText(h.File("shop.schema.xml"), File.ReadAllText(h.File("shop.schema.xml")).Replace("<Field ID=\"Qty\"", "<Field ID=\"Doc\" Type=\"System.String\" Optional=\"true\" Special=\"BLOBData\" /><Field ID=\"Qty\""));
+            var h = Setup("<DocumentRootFolder path='true'>docs</DocumentRootFolder>", "<event name='CustomerAdded' do='cancel'>No new customers</event><event name='OrderRemoved' do='log' />"
+                + "<event name='OrderChanged' do='cancel'>Orders are closed</event>");
+            File.WriteAllText(h.File("shop.schema.xml"), File.ReadAllText(h.File("shop.schema.xml")).Replace("<Field ID=\"Qty\"", "<Field ID=\"Doc\" Type=\"System.String\" Optional=\"true\" Special=\"BLOBData\" /><Field ID=\"Qty\"")
+                .Replace("OnPostDelete=", "OnChange=\"OrderChanged\" OnPostDelete="));
             Directory.CreateDirectory(h.File("docs/Order/o1"));
             File.WriteAllText(h.File("docs/Order/o1/Doc.dat"), "file");
             string output = h.Run("x.config.xml", "open shop.xml", "insert /Customers[ID=c1]/Orders <Order><ID>o3</ID></Order>",
@@ -68,6 +70,8 @@ namespace XmlDbAdapter.Tests
             Assert.Contains("failed: The Item field is missing: The Item field must be supplied", output);
             Assert.Contains("<ID>o3</ID><Status>Open</Status><Qty>4</Qty>", Flat(output));
             Assert.Contains("failed: CustomerAdded: No new customers", output);
+            // The change event refuses both the insert and the update of o3 (after the record is stored).
+            Assert.Equal(2, Regex.Matches(output, "failed: OrderChanged: Orders are closed").Count);
             Assert.Contains("event: OrderRemoved /Customers[ID=c1]/Orders[ID='o3']\nok\n2\n", output);
             Assert.False(File.Exists(h.File("docs/Order/o1/Doc.dat")));
         }
@@ -99,7 +103,10 @@ namespace XmlDbAdapter.Tests
         {
             var h = Setup("<UpgradePath><Upgrades><u><FromVersion>0.9</FromVersion><ToVersion>1.1</ToVersion><UpgradeHelp>Orders are shipped</UpgradeHelp><UpgradeFieldScript>"
                 + "<FieldUpgrades><f><TypeName>Order</TypeName><FieldName>Status</FieldName><NewValue>Shipped</NewValue></f></FieldUpgrades></UpgradeFieldScript></u></Upgrades></UpgradePath>");
-            Assert.Contains("\ntrue\n", h.Run("x.config.xml", "upgrade shop.xml 0.9 1.1"));
+            // The wizard is shown before the file is rewritten: cancelling it leaves the file as it was.
+            Assert.Contains("dialog: Upgrade Wizard -> cancel\nerror: User cancelled upgrade process", h.Run("x.config.xml", "answer Upgrade cancel", "upgrade shop.xml 0.9 1.1"));
+            Assert.Contains(">Open<", File.ReadAllText(h.File("shop.xml")));
+            Assert.Contains("dialog: Upgrade Wizard -> yes\ntrue\n", h.Run("x.config.xml", "upgrade shop.xml 0.9 1.1"));
             string file = File.ReadAllText(h.File("shop.xml"));
             Assert.True(file.Contains("AppVersion=\"1.1\"") && !file.Contains(">Open<"));
             // The upgraded file keeps its counters: the next customer gets Number 3.

@@ -228,8 +228,9 @@ namespace XmlDbAdapter
                     // SimpleIDOnly is used below as a key into a table keyed by each child's ID
                     // text.
                     string cache = tl.SimpleIDOnly;
-                    // With OptimizeQueries on and an ID-only filter, the children are indexed once
-                    // into a Hashtable stored on the parent under childName + "__SEQCACHE". Later
+                    // With OptimizeQueries on and an ID-only filter, the children are indexed
+                    // into a Hashtable stored on the parent under childName + "__SEQCACHE", again
+                    // whenever its size no longer matches the list (records were deleted). Later
                     // lookups are a single Contains. For example, a step Items filtered on ID 42
                     // returns the entry "42" without scanning. Hashtable.Add throws on a duplicate
                     // ID.
@@ -239,7 +240,7 @@ namespace XmlDbAdapter
 
                         Hashtable h2 = ((IDataSource)node).GetChildData(childName + "__SEQCACHE") as Hashtable;
 
-                        if (h2 == null)
+                        if (h2 == null || h2.Count != ((IDataSourceSequence)data).Count)
                         {
                             Hashtable hw = new Hashtable();
                             foreach (XmlInfoSet xin in data as IDataSourceSequence)
@@ -392,13 +393,12 @@ namespace XmlDbAdapter
 				Schema.ComplexType tmpl = path.GetCType(refSchema, out lastField, altPath, ctype);
 				QueryResponse retVar1 = new QueryResponse();
 
-				// Each counted field gets a synthetic record with a fresh GUID ID and the number
-				// of matched nodes. Result is overwritten on each pass, so only the last field's
-				// record is returned; 3 matches and Count(X) give {ID: new GUID, X: 3}.
+				// One synthetic record with a fresh GUID ID holds, for each counted field, the
+				// number of matched nodes; 3 matches and Count(X),Count(Y) give {ID: new GUID, X: 3, Y: 3}.
+				XmlInfoSet xi = new XmlInfoSet(refSchema, tmpl.Name);
+				xi["ID"] = Guid.NewGuid().ToString();
 				foreach (string chf in childFlags)
 				{
-					XmlInfoSet xi = new XmlInfoSet(refSchema, tmpl.Name);
-					xi["ID"] = Guid.NewGuid().ToString();
 					xi[chf] = tagind.Count;
 					retVar1.Result = xi;
 				}
@@ -718,6 +718,7 @@ namespace XmlDbAdapter
 					throw new ApplicationException("No schema set on sequence");
 					
 				node.InternalSet(path.GetLastPathItem().Name, sequence);
+				node.Unset(path.GetLastPathItem().Name + "__SEQCACHE"); // the ID table of the replaced list
 				XmlInfoSet.ApplySchema(node, ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName), false, true);
 			}
 		}

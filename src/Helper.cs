@@ -123,8 +123,9 @@ namespace XmlDbAdapter
                         updateConfig.Merge = false;
             updateConfig.IsDeep = true;
 
-            if (!ret1.Successful)
+            if (ret1 != null && !ret1.Successful)
             {
+                updateConfig.Merge = save;
                 ret = ret1;
                 return;
             }
@@ -189,11 +190,11 @@ namespace XmlDbAdapter
 
 			CPathExpression pathForEvent = pathExpr.Clone();
 			if (!CPathExpression.IsRoot(path))
-				pathForEvent.GetLastPathItem().GetPredicate().AddPredicate(data.Schema.FindElement(data.SchemaElementName).PrimaryKey.Field1, id);
+				pathForEvent.GetLastPathItem().GetPredicate().Replace(data.Schema.FindElement(data.SchemaElementName).PrimaryKey.Field1, id);
 	
 			CPathExpression pathForEvent2 = pathForEvent.Clone();
 			if (!CPathExpression.IsRoot(path))
-				pathForEvent2.GetLastPathItem().GetPredicate().AddPredicate(data.Schema.FindElement(data.SchemaElementName).PrimaryKey.Field1, id);
+				pathForEvent2.GetLastPathItem().GetPredicate().Replace(data.Schema.FindElement(data.SchemaElementName).PrimaryKey.Field1, id);
 
 			//This clone is because the data node will get given away to whatever happens to it,
 			//but we need the original for the change event.
@@ -1021,6 +1022,7 @@ namespace XmlDbAdapter
 				finally
 				{
 					file.FileStream.Dispose();
+					fs.Close();
 				}
             }
 			fs.Close();
@@ -1348,7 +1350,8 @@ namespace XmlDbAdapter
                                         }
                                         catch (Exception eInsert)
                                         {
-                                            host.DebugTrace("DropInList", "Ignoring error in insert of node: " + eInsert.ToString());
+                                            host.DebugTrace("DropInList", "Error in insert of node: " + eInsert.ToString());
+                                            throw;
                                         }
                                     }
                                     if (firstNode == null)

@@ -139,6 +139,10 @@ namespace XmlDbAdapter.Tests
             XElement[] r = HostRun.Results(o);
             Assert.Equal("0|Anna,Deep|Cap,Hat", r[0].Elements().Count() + "|" + HostRun.Col(r[1], "Name") + "|" + HostRun.Col(r[2], "Item"));
             Assert.False(File.Exists(h.File("txn.log")));
+            // An insert that fails in the log is reported as an error of the import.
+            File.WriteAllText(h.File("txn.log"), "<Txn><Op>Insert</Op><Path>/Customers[ID=" + B + "]/Orders</Path><Deep>False</Deep><CType>Order</CType><Data><Root><ID>" + B
+                + "</ID><Item>Hat</Item></Root></Data></Txn>\r\n<BOUNDARY_5146/>\r\n");
+            Assert.Contains("trace: SqlAdapter: Error committing transaction: The parent record cannot be found", h.Run("in.config.xml", "trace on", "timer"));
         }
 
         [Fact]

@@ -46,7 +46,14 @@ namespace XmlDbAdapter.Tests
         [Fact]
         public void QueryFiltersSortsPagesCountsAndTransfers()
         {
-            string output = Flat(new HostRun().Run("xmlfiledb.config.xml", "query /Customers[ID=c1]/Orders[Qty>3] fields=Item",
+            var h = Setup("<OptimizeQueries>true</OptimizeQueries>");
+            // ID lookups use a table of the list's records: it holds the stored insert and drops the deleted record.
+            string output = Flat(h.Run("x.config.xml", "open shop.xml", "query /Customers[ID=c2] fields=Name", Cy, "query /Customers[ID=c3] fields=Number",
+                "delete Customer /Customers[ID=c2]", "query /Customers[ID=c2]", "query /Customers[ID=c1]/Orders fields=Count(Qty),Count(Item)"));
+            Assert.Contains("<Number>3</Number>", output);
+            Assert.Contains("ok<SequenceCount=\"0\"></Sequence>", output);
+            Assert.Contains("<Qty>2</Qty><Item>2</Item>", output);
+            output = Flat(new HostRun().Run("xmlfiledb.config.xml", "query /Customers[ID=c1]/Orders[Qty>3] fields=Item",
                 "query /Customers sort=-Name rows=1 start=1 fields=Name,Count(Orders)", "query /Customers/Orders fields=Qty,Customer.Name sort=-Qty rows=1",
                 "transfer /Customers", "transfer /Customers[ID=x]"));
             Assert.Contains("<Order><ID>o2</ID><Item>Greencups</Item></Order><Customer><ID>c1</ID><Name>AnnLee</Name><Orders>2</Orders></Customer>", output);

@@ -619,8 +619,8 @@ namespace XmlDbAdapter
 
             /// <summary>
             /// First phase of both outcomes. It stamps __Locked, this run's start date and the
-            /// intended outcome onto every record the transaction owns, and onto every record whose
-            /// __AffectedBy is null or missing. The stamped outcome lets recovery finish the same
+            /// intended outcome onto every record the transaction owns or has replaced (its
+            /// __AffectedBy). The stamped outcome lets recovery finish the same
             /// outcome after a crash, and transactional readers retry while the lock is present.
             /// </summary>
             public void ApplyLocks(Operation op)
@@ -629,7 +629,7 @@ namespace XmlDbAdapter
                 {
                     IMongoQuery query1 = Query.Or(new IMongoQuery[] 
 			{	Query.EQ("__Owner", ID), 
-			    Query.EQ("__AffectedBy", BsonNull.Value)
+			    Query.EQ("__AffectedBy", ID)
 			});
                     var updateDoc = new BsonDocument();
                     updateDoc.Add("__Locked", ID);
@@ -644,7 +644,7 @@ namespace XmlDbAdapter
                 {
                     IMongoQuery query1 = Query.Or(new IMongoQuery[] 
 			{	Query.EQ("__Owner", ID), 
-			    Query.EQ("__AffectedBy", BsonNull.Value)
+			    Query.EQ("__AffectedBy", ID)
 			});
                     var updateDoc = new BsonDocument();
                     updateDoc.Add("__Locked", ID);
@@ -2097,14 +2097,10 @@ namespace XmlDbAdapter
                 }
 
                 // With 25 groups, StartingAtRow 10 and RowsToReturn 10, rows 0–9 are removed and
-                // the remaining 15 are cut to 10. A start at or past the row count leaves the rows
-                // unchanged.
+                // the remaining 15 are cut to 10. A start at or past the row count leaves no rows.
                 if (requestDetails.StartingAtRow > 0)
                 {
-                    if (requestDetails.StartingAtRow < output.Count)
-                    {
-                        output.RemoveRange(0, requestDetails.StartingAtRow);
-                    }
+                    output.RemoveRange(0, Math.Min(requestDetails.StartingAtRow, output.Count));
                 }
 
                 if (requestDetails.RowsToReturn > 0)
@@ -2834,8 +2830,8 @@ namespace XmlDbAdapter
 					                    { "$set", document }
 					                };
 
-                    // In a transaction the filter selects only this transaction's clones, and
-                    // outside one it selects the committed record.
+                    // In a transaction the filter selects only the records this transaction owns
+                    // (its clones and its own inserts), and outside one it selects the committed record.
                     bool performUpdateQueryRecord = transactionID == null ? false : true;
 
                     IMongoQuery query = Owner.PathToQuery(ctype, transactionID, cpath, false, performUpdateQueryRecord, null);

@@ -105,6 +105,7 @@ namespace XmlDbAdapter.Tests
                 "query /Customers[ID=" + A + "] descendants=Order fields=Item sort=Status",
                 "query /Customers descendants=Order fields=Item sort=Item rows=1 start=1",
                 "query /Customers[ID=" + A + "] descendants=Order fields=Group(Status),Sum(Qty)",
+                "query /Customers[ID=" + A + "] descendants=Order fields=Group(Status),Sum(Qty) start=2",
                 "query /Customers[ID=" + A + "]/Orders fields=Count(Qty)",
                 "query /Customers[ID=" + A + "] backlinks=Visit.Customer fields=Note",
                 "query /Customers geo=0,0,3,3 fields=Name",
@@ -115,10 +116,11 @@ namespace XmlDbAdapter.Tests
             Assert.Equal("Ink,Pen", HostRun.Col(r[2], "Item"));
             Assert.Equal("Ink", HostRun.Col(r[3], "Item"));
             Assert.Equal("Open 2,Shipped 3", string.Join(",", HostRun.Col(r[4], "Status", "Qty").Split(',').OrderBy(x => x)));
-            Assert.Equal("2", HostRun.Col(r[5], "Qty"));
-            Assert.Equal("v1", HostRun.Col(r[6], "Note"));
-            Assert.Equal("Ann", HostRun.Col(r[7], "Name"));
-            Assert.Equal("Bob,Ann", HostRun.Col(r[8], "Name"));
+            Assert.Empty(r[5].Elements());
+            Assert.Equal("2", HostRun.Col(r[6], "Qty"));
+            Assert.Equal("v1", HostRun.Col(r[7], "Note"));
+            Assert.Equal("Ann", HostRun.Col(r[8], "Name"));
+            Assert.Equal("Bob,Ann", HostRun.Col(r[9], "Name"));
         }
 
         [Fact]
@@ -144,13 +146,19 @@ namespace XmlDbAdapter.Tests
         [Fact]
         public void TransactionsCommitAbortAndSeeTheirOwnWrites()
         {
-            string o = Setup().Run("m.config.xml", "timer", Customer(A, "Ann"), "begin",
+            var h = Setup();
+            // Bob is stored directly, outside every transaction.
+            MongoCollection<BsonDocument> customers = MongoServer.Create("mongodb://127.0.0.1:" + Port).GetDatabase(App(h) + "_DBB3").GetCollection("Customer");
+            customers.Insert(new BsonDocument { { "ID", new Guid(B) }, { "Name", "Bob" }, { "_Field", "Customers" }, { "_Path", "Customers|" + B + "/" }, { "__Committed", true } });
+            string o = h.Run("m.config.xml", "timer", Customer(A, "Ann"), "begin",
                 "update /Customers[ID=" + A + "] <Customer><Name>Anna</Name></Customer>", Customer(C, "Cid"),
                 "update /Customers[ID=" + C + "] <Customer><Name>Cyd</Name></Customer>", "query /Customers fields=Name", "commit",
                 "query /Customers fields=Name", "begin", "delete Customer /Customers[ID=" + C + "]",
                 "update /Customers[ID=" + A + "] <Customer><Name>Zoe</Name></Customer>", "query /Customers fields=Name", "abort",
                 "query /Customers fields=Name");
-            Assert.Equal("Anna,Cyd|Anna,Cyd|Zoe|Anna,Cyd", string.Join("|", HostRun.Results(o).Select(s => HostRun.Col(s, "Name"))));
+            Assert.Equal("Anna,Bob,Cyd|Anna,Bob,Cyd|Bob,Zoe|Anna,Bob,Cyd", string.Join("|", HostRun.Results(o).Select(s => HostRun.Col(s, "Name"))));
+            // Commit and abort lock only the transaction's own records: Bob was never stamped.
+            Assert.False(customers.FindOneAs<BsonDocument>(MongoDB.Driver.Builders.Query.EQ("Name", "Bob")).Contains("__Locked"));
         }
     }
 }

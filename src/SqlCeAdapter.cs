@@ -162,17 +162,18 @@ namespace XmlDbAdapter
 		/// </summary>
 		void CorrectIdentity(IDbConnection conn,string tableName,string field)
 		{
-			IDbCommand max = CreateCommand("select max(["+field+"]) from ["+tableName+"]",conn,GetCurrentTxn());
-		
-			object maxValObj = max.ExecuteScalar();
-			// An empty table yields DBNull from max(), so the seed is left as it is.
-			if(maxValObj!=System.DBNull.Value)
+			using(IDbCommand max = CreateCommand("select max(["+field+"]) from ["+tableName+"]",conn,GetCurrentTxn()))
 			{
-				// Convert.ChangeType accepts whatever numeric type the column returns, int or
-				// bigint, and widens it to long.
-				long maxVal = (long)Convert.ChangeType(maxValObj,typeof(long));
-				max.CommandText = "alter table ["+tableName+"] alter column ["+field+"] identity ("+(maxVal+1)+", 1)";
-				max.ExecuteNonQuery();
+				object maxValObj = max.ExecuteScalar();
+				// An empty table yields DBNull from max(), so the seed is left as it is.
+				if(maxValObj!=System.DBNull.Value)
+				{
+					// Convert.ChangeType accepts whatever numeric type the column returns, int or
+					// bigint, and widens it to long.
+					long maxVal = (long)Convert.ChangeType(maxValObj,typeof(long));
+					max.CommandText = "alter table ["+tableName+"] alter column ["+field+"] identity ("+(maxVal+1)+", 1)";
+					max.ExecuteNonQuery();
+				}
 			}
 		}
 		#endregion
@@ -362,7 +363,7 @@ namespace XmlDbAdapter
                     // connection is still returned.
                     if (bvalues.Count > 0)
                     {
-                        IDbCommand sql_exec = CreateCommand("", conn, GetCurrentTxn());
+                        using (IDbCommand sql_exec = CreateCommand("", conn, GetCurrentTxn()))
                         if (whereValues.Count > 0)
                         {
                             foreach (DictionaryEntry val_name in whereValues)

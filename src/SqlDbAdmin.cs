@@ -155,7 +155,7 @@ namespace XmlDbAdapter {
 					this.OriginalType = baseType;
 				} // ctor
 				/// <summary>
-				/// Builds a column definition for CREATE TABLE, ADD or ALTER COLUMN. Non-nullable
+				/// Builds a column definition for CREATE TABLE or ADD. Non-nullable
 				/// columns get NOT NULL with a DEFAULT taken from the CLR default of OriginalType,
 				/// so adding such a column to a table that already has rows fills those rows. For a
 				/// non-nullable bool field named Flag of type bit, the result is [Flag] bit
@@ -1033,7 +1033,8 @@ namespace XmlDbAdapter {
 							}
 							foreach (TableDef.FieldDef field in table.Fields.Filter( ChangeStatus.Update )) {
 								sql += "ALTER TABLE [" + table.Name + "] ";
-								sql += "ALTER COLUMN " + field.GetSqlText( this, ref paramNum, paramList, table );
+								// ALTER COLUMN takes the type and nullability alone, without DEFAULT or IDENTITY.
+								sql += "ALTER COLUMN [" + field.Name + "] " + field.Type + (field.IsNullable ? " NULL" : " NOT NULL");
 								sql += "\r\n";
 								hit = true;
 							}
@@ -1955,8 +1956,11 @@ namespace XmlDbAdapter {
 
 			BaseSqlAdapter sqla = this.GetSqlAdapter<SqlAdapter>();
 			sqla.FireEvents = false;
-			sqla.InsertDeep( CPathExpression.Compile( "/" ), tempDb );
-			sqla.Dispose();
+			try {
+				sqla.InsertDeep( CPathExpression.Compile( "/" ), tempDb );
+			} finally {
+				sqla.Dispose();
+			}
 			sqla.FireEvents = true;
 			MessageBox.Show( this, "Database Upload Complete" );
 		}
@@ -2096,7 +2100,10 @@ namespace XmlDbAdapter {
 					catch
 					{
 						// Any failure while reading _CelSystem, such as the table not existing
-						// yet, is treated as a new database.
+						// yet or holding no row, is treated as a new database, with no stored schema.
+						if (reader != null)
+							reader.Close();
+						reader = null;
 						dirty = true;
 						recreate = true;
 						newDatabase = true;

@@ -191,11 +191,11 @@ namespace XmlDbAdapter
 
                 if (results != null && transferConfig != null && transferConfig.StartAtRow != -1 && transferConfig.LimitRows != -1)
                 {
-                    if (results.Count< (transferConfig.StartAtRow + transferConfig.LimitRows))
-                        transferConfig.LimitRows = results.Count - transferConfig.StartAtRow;
+                    int startAtRow = Math.Min(transferConfig.StartAtRow, results.Count);
+                    int limitRows = Math.Min(transferConfig.LimitRows, results.Count - startAtRow);
 
-                    results.RemoveRange(transferConfig.StartAtRow + transferConfig.LimitRows, results.Count-(transferConfig.StartAtRow + transferConfig.LimitRows));
-                    results.RemoveRange(0, transferConfig.StartAtRow);
+                    results.RemoveRange(startAtRow + limitRows, results.Count-(startAtRow + limitRows));
+                    results.RemoveRange(0, startAtRow);
                 }
 
                 return results;
@@ -732,6 +732,7 @@ namespace XmlDbAdapter
                                 {
                                     innerClause += " OR ";
                                 }
+                                int itemStart = innerClause.Length; // where this item's test begins
                                 string fieldLHS = item.LHS;
                                 if (item.LHS.Contains(":"))
                                 {
@@ -746,7 +747,8 @@ namespace XmlDbAdapter
                                     throw new ApplicationException(String.Format("The field {0} of the where clause cannot be resolved", fieldLHS));
 
                                 }
-                                Type fieldType = field.PrimitiveDataType;
+                                // A test on a child's field (Orders/Item) takes that field's type.
+                                Type fieldType = item.SubRef == null ? field.PrimitiveDataType : whereType.OwnerSchema.FindElement(field.ComplexType).FindField(item.SubRef.LHS).PrimitiveDataType;
                                 string fieldName = fieldLHS;
                                 if (field.SpecialField == ElementField.SpecialFieldOptions.ExternalID)
                                     fieldName = "_RecID";
@@ -863,7 +865,7 @@ namespace XmlDbAdapter
                                     innerClause += "AND " + lhsVal.Substring(1) + " IS NOT NULL)";
                                 if (item.SubRef != null)
                                     innerClause += ") ";
-                                innerClause = subRef + innerClause;
+                                innerClause = innerClause.Insert(itemStart, subRef);
 
                             }
                         }
@@ -1125,7 +1127,7 @@ namespace XmlDbAdapter
                     hintName = "serializable";
                     break;
                 case QueryRequestDetails.LockHint.TableLock:
-                    hintName = "updlock";
+                    hintName = "tablock";
                     break;
 
             }            
@@ -1313,6 +1315,7 @@ namespace XmlDbAdapter
                         if (requestDetails == null) requestDetails = new QueryRequestDetails();
                         requestDetails.AllowExternalData = false;
                         Source_RealizeRequest(source, path, requestDetails, out response);
+                        return;
                     }
                 }
                 if (!string.IsNullOrEmpty(currentType.ExternalDataSource))

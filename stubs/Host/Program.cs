@@ -24,7 +24,7 @@
  * the rest of the line; empty lines and lines starting with # are skipped):
  *   query <path> [fields=a,b,Count(Orders),Sum(Qty),Group(Status),Customer.Name] [sort=Name,-Qty]
  *         [rows=n] [start=n] [descendants=Type[pred]] [backlinks=Type.Field] [geo=long1,lat1,long2,lat2] [near=long,lat]
- *   transfer <path>                      deep query: IDeepQueryProvider.PerformTransfer
+ *   transfer <path> [start=n rows=n]     deep query: IDeepQueryProvider.PerformTransfer (rows from start, both or neither)
  *   insert <parentPath> <xml> | update <path> <xml> | delete <type> <path>
  *   actions | action <name> <contextPath|-> <xml>
  *   begin | commit | abort               explicit transaction; otherwise each write commits (or aborts) alone
@@ -208,7 +208,8 @@ namespace Host
                     break;
                 case "transfer":
                     Print(Comp<IQuerySourceSession>().StartSession().GetDeepQueryProcessor()?.PerformTransfer(
-                        new Synchronizer.TransferConfig { SourcePath = CPathExpression.Compile(a[1]), TransferLongListsWithoutFilters = true }), -1);
+                        new Synchronizer.TransferConfig { SourcePath = CPathExpression.Compile(a[1]), TransferLongListsWithoutFilters = true,
+                            StartAtRow = opt.ContainsKey("start") ? int.Parse(opt["start"]) : -1, LimitRows = opt.ContainsKey("rows") ? int.Parse(opt["rows"]) : -1 }), -1);
                     break;
                 case "insert":
                     IDataSource node = Node(a[1], a[2]);
@@ -363,7 +364,7 @@ namespace Host
         const string Usage =
 @"query <path> [fields=a,Count(Orders),Sum(Qty),Group(Status),Customer.Name] [sort=Name,-Qty] [rows=n] [start=n]
       [descendants=Type[pred]] [backlinks=Type.Field] [geo=long1,lat1,long2,lat2] [near=long,lat]
-transfer <path>
+transfer <path> [start=n rows=n]
 insert <parentPath> <xml> | update <path> <xml> | delete <type> <path>
 actions | action <name> <contextPath|-> <xml>
 begin | commit | abort

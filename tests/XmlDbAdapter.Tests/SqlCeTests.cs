@@ -85,6 +85,7 @@ namespace XmlDbAdapter.Tests
                 "query / descendants=Order[Qty>2] fields=Item sort=Item",
                 "query /Customers[ID=" + A + "] backlinks=Customer.Referrer fields=Name,Count(Orders)",
                 "query /Customers[ID=" + A + "] backlinks=Customer.Referrer fields=Group(Number),Count(Name)",
+                "query /Customers[Orders/Item=Cap][Orders/Item=Pen] fields=Name",
                 "transfer /Customers",
                 // Tag lists: Red's associated tags are Large and Round, Large's is Round.
                 Tag(A, "Red"), Tag(B, "Large"), Tag(C, "Round"), Assoc(A, B), Assoc(A, C), Assoc(B, C),
@@ -99,8 +100,10 @@ namespace XmlDbAdapter.Tests
             Assert.Equal("Cap,Ink", HostRun.Col(r[6], "Item"));
             Assert.Equal("Bob 1,Cid 0", HostRun.Col(r[7], "Name", "Orders"));
             Assert.Equal("2 1,3 1", string.Join(",", HostRun.Col(r[8], "Number", "Name").Split(',').OrderBy(x => x)));
+            // Two tests on the orders' Item: either one matches.
+            Assert.Equal("Ann,Bob", HostRun.Col(r[9], "Name"));
             // SQL CE has no deep transfer: the session hands out no deep query processor, so the tag-list results follow.
-            Assert.Equal("Large,Round|Round", HostRun.Col(r[9], "Name") + "|" + HostRun.Col(r[10], "Name"));
+            Assert.Equal("Large,Round|Round", HostRun.Col(r[10], "Name") + "|" + HostRun.Col(r[11], "Name"));
         }
 
         [Fact]

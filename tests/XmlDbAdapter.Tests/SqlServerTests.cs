@@ -37,6 +37,10 @@ namespace XmlDbAdapter.Tests
                 "query /Customers[ID='" + A + "']/Orders fields=Qty,Status", InsertA.Replace(A, B).Replace("Ann", "Bob"), "delete Customer /Customers[ID='" + A + "']", "query /Customers fields=Name");
             Assert.Contains("<Status>Open</Status>\n  <Qty>5</Qty>", o);
             Assert.Contains("<Sequence Count=\"1\">\n<Customer>\n  <Name>Bob</Name>", o);
+            // A deep query pages its rows, and a start past the end gives none.
+            o = h.Run("s.config.xml", "transfer /Customers start=0 rows=1", "transfer /Customers start=5 rows=1");
+            Assert.Contains("<Sequence Count=\"1\">\n<Customer>", o);
+            Assert.EndsWith("<Sequence Count=\"0\">\n</Sequence>\n", o);
             Schema(h, "Version=\"1\"", "Version=\"2\"");
             Schema(h, "<Field ID=\"Number\"", "<Field ID=\"Phone\" Type=\"System.String\" Optional=\"true\" /><Field ID=\"Number\"");
             o = h.Run("s.config.xml", "update /Customers[ID='" + B + "'] <Customer><Phone>555</Phone></Customer>", "query /Customers fields=Phone");

@@ -398,10 +398,8 @@ namespace XmlDbAdapter
 				XmlInfoSet xi = new XmlInfoSet(refSchema, tmpl.Name);
 				xi["ID"] = Guid.NewGuid().ToString();
 				foreach (string chf in childFlags)
-				{
 					xi[chf] = tagind.Count;
-					retVar1.Result = xi;
-				}
+				retVar1.Result = xi;
 
 				return retVar1;
 			}

@@ -105,7 +105,7 @@ namespace XmlDbAdapter
 		public override IDeepQueryProvider GetDeepQueryProcessor()
 		{
             // The as cast gives the processor a null database when Owner is not an XmlFileDb.
-            return new DeepQueryProcessor((object)this.Owner as XmlFileDb);
+            return new DeepQueryProcessor(Owner as XmlFileDb);
 		}
 
 		public override IDeepInsertProvider GetDeepInsertProcessor()
@@ -202,7 +202,7 @@ namespace XmlDbAdapter
 
 				// Each node is also resolved against its own schema, and the field must exist
 				// there too.
-				Schema.ComplexType ctype = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+				Schema.ComplexType ctype = node.Schema.FindElement(node.SchemaElementName);
 
 
 				Schema.ElementField f = ctype.FindField(childName);
@@ -218,7 +218,7 @@ namespace XmlDbAdapter
 					haveFixedTypes = true;
 				}
 
-				object data = ((IDataSource)node).GetChildData(childName);
+				object data = node.GetChildData(childName);
 
 				IDataSourceSequence seq = data as IDataSourceSequence;
                 bool cacheHit = false;
@@ -238,7 +238,7 @@ namespace XmlDbAdapter
                     {
                         cache = cache.ToString();
 
-                        Hashtable h2 = ((IDataSource)node).GetChildData(childName + "__SEQCACHE") as Hashtable;
+                        Hashtable h2 = node.GetChildData(childName + "__SEQCACHE") as Hashtable;
 
                         if (h2 == null || h2.Count != ((IDataSourceSequence)data).Count)
                         {
@@ -482,7 +482,7 @@ namespace XmlDbAdapter
 					{
 						IDataSource s = xi; 
 
-						while (s != null && ((IProvidesSchema)s).SchemaElementName != ch)
+						while (s != null && s.SchemaElementName != ch)
 							s = s.Parent;
 
 						if (s != null)
@@ -547,7 +547,7 @@ namespace XmlDbAdapter
 			qs.CopyData = copyNodes;
             qs.Reset();
             qs.Tag = new ArrayList(new object[] { node } );
-            qs.Tag2 = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+            qs.Tag2 = node.Schema.FindElement(node.SchemaElementName);
 
             ArrayList rootc = new ArrayList(expr.Path);
 
@@ -594,7 +594,7 @@ namespace XmlDbAdapter
             {
                 foreach (Schema.ElementField fkf in ctype.GetNonPrimitiveFields())
                 {
-                    IDataSource data = ((IDataSource)nd).GetChildData(fkf.Name) as IDataSource;
+                    IDataSource data = nd.GetChildData(fkf.Name) as IDataSource;
 
                     if (data is IDataSourceSequence)
                     {
@@ -603,8 +603,8 @@ namespace XmlDbAdapter
 
                     if (data is IDataSourceNode)
                     {
-                        DeepSortNode(((IProvidesSchema)data).Schema.
-                            FindElement(((IProvidesSchema)data).SchemaElementName), data as IDataSourceNode);
+                        DeepSortNode(data.Schema.
+                            FindElement(data.SchemaElementName), data as IDataSourceNode);
                     }
                 }
             }
@@ -634,30 +634,30 @@ namespace XmlDbAdapter
                     // (i.e. when transferring a path that isn't parent-terminating)
                     // but to make sure SYNC writes complete node:
                     XmlInfoSet reti = new XmlInfoSet();
-                    reti.Schema = ((IProvidesSchema)data).Schema;
-                    reti.SchemaElementName = ((IProvidesSchema)data).SchemaElementName;
+                    reti.Schema = data.Schema;
+                    reti.SchemaElementName = data.SchemaElementName;
                     reti.ImportData((IDataSourceNode)(object)data);
 
                     XmlSequence retis = new XmlSequence();
-                    retis.SchemaElementName = ((IProvidesSchema)data).SchemaElementName;
-                    retis.Schema = ((IProvidesSchema)data).Schema;
+                    retis.SchemaElementName = data.SchemaElementName;
+                    retis.Schema = data.Schema;
                     retis.Add(reti);
-                    XmlInfoSet.ApplySchema(reti, ((IProvidesSchema)data).Schema.
-                        FindElement(((IProvidesSchema)data).SchemaElementName), false, true);
+                    XmlInfoSet.ApplySchema(reti, data.Schema.
+                        FindElement(data.SchemaElementName), false, true);
 
                     outs = retis;
                 }
                 else
                 {
                     XmlSequence retis = new XmlSequence();
-                    retis.SchemaElementName = ((IProvidesSchema)data).SchemaElementName;
-                    retis.Schema = ((IProvidesSchema)data).Schema;
+                    retis.SchemaElementName = data.SchemaElementName;
+                    retis.Schema = data.Schema;
 
                     retis.ImportData(data as IDataSourceSequence, true);
 
                     foreach (IDataSourceNode nd in retis)
-                        XmlInfoSet.ApplySchema(nd, ((IProvidesSchema)data).Schema.
-                    FindElement(((IProvidesSchema)data).SchemaElementName), false, true);
+                        XmlInfoSet.ApplySchema(nd, data.Schema.
+                    FindElement(data.SchemaElementName), false, true);
 
                     outs = retis;
                 }
@@ -712,12 +712,12 @@ namespace XmlDbAdapter
 			{
 				IDataSourceNode node = (IDataSourceNode)res[0];
 				
-				if (((IProvidesSchema)sequence).Schema == null)
+				if (sequence.Schema == null)
 					throw new ApplicationException("No schema set on sequence");
 					
 				node.InternalSet(path.GetLastPathItem().Name, sequence);
 				node.Unset(path.GetLastPathItem().Name + "__SEQCACHE"); // the ID table of the replaced list
-				XmlInfoSet.ApplySchema(node, ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName), false, true);
+				XmlInfoSet.ApplySchema(node, node.Schema.FindElement(node.SchemaElementName), false, true);
 			}
 		}
 
@@ -739,7 +739,7 @@ namespace XmlDbAdapter
 		/// </summary>
 		public static CPathExpression GetEventSafePath(IDataSourceNode node, string expPath)
 		{
-			Schema.ComplexType ctype = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+			Schema.ComplexType ctype = node.Schema.FindElement(node.SchemaElementName);
 
 			if (expPath == null)
 				return null;
@@ -840,7 +840,7 @@ namespace XmlDbAdapter
 				string[] ignoreWarnings, bool validateOnly, UpdateDetails config)
 			{
                 
-				IAction act = owner.GetAction(((IProvidesSchema)node).SchemaElementName).
+				IAction act = owner.GetAction(node.SchemaElementName).
                     InsertAction;
                 
 				if (act == null)
@@ -858,9 +858,9 @@ namespace XmlDbAdapter
 				// stops the insert.
 				if (config == null || (config != null && config.FireEvents))
 				{
-					ar = owner.RaiseEvent(ignoreWarnings, ((IProvidesSchema)node).Schema.
-                        FindElement(((IProvidesSchema)node).SchemaElementName).InsertEvent,
-                        ((IProvidesSchema)node).SchemaElementName, 
+					ar = owner.RaiseEvent(ignoreWarnings, node.Schema.
+                        FindElement(node.SchemaElementName).InsertEvent,
+                        node.SchemaElementName, 
                         parentPath, 
 						null, ref node);
 				}
@@ -903,7 +903,7 @@ namespace XmlDbAdapter
                 if (config != null && config.IsDeep)
                     throw new NotSupportedException();
 
-				IAction act = owner.GetAction(((IProvidesSchema)node).SchemaElementName).UpdateAction;
+				IAction act = owner.GetAction(node.SchemaElementName).UpdateAction;
 
 				if (act == null)
 					throw new ApplicationException("The input node's schema is not supported by this action");

@@ -245,7 +245,7 @@ namespace XmlDbAdapter
 
                 if (!access.WorkflowExclusion)
                 {
-                    host.VerifyWorkflowExclusion(ctype, expr, (IDataSourceNode)data);
+                    host.VerifyWorkflowExclusion(ctype, expr, data);
                 }
             }
 
@@ -724,7 +724,7 @@ namespace XmlDbAdapter
             if (!updateInsert)
             {
                 //Verify mandatory fields for inserts
-                ActionReturn result = CheckMandatoryFields((IDataSourceNode)node, ctype);
+                ActionReturn result = CheckMandatoryFields(node, ctype);
                 if (result != null)
                     return result;
             }

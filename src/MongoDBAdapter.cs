@@ -2239,7 +2239,7 @@ namespace XmlDbAdapter
                         // this action for each record.
                         if (config.IsDeep)
                         {
-                            helper.DeepInsert(((IProvidesSchema)node).Schema, this, path, node as IDataSourceNode, ignoreWarnings, ref ret, config);
+                            helper.DeepInsert(node.Schema, this, path, node as IDataSourceNode, ignoreWarnings, ref ret, config);
                             return ret;
                         }
                     }
@@ -2272,7 +2272,7 @@ namespace XmlDbAdapter
                     DateTime txnStart;
                     string txnID = null;
 
-                    txnID = GetCurrentTxn(out txnStart, ((IProvidesSchema)node).SchemaElementName);
+                    txnID = GetCurrentTxn(out txnStart, node.SchemaElementName);
 
                     if (txnID != null)
                     {
@@ -2292,7 +2292,7 @@ namespace XmlDbAdapter
                     // external cache, file handling and the post-insert events.
                     path.AppendPredicate("ID", node.GetChildData("ID"));
 
-                    Schema.ComplexType node_ctype = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+                    Schema.ComplexType node_ctype = node.Schema.FindElement(node.SchemaElementName);
 
                     if (!string.IsNullOrEmpty(node_ctype.ExternalDataSource))
                     {
@@ -2325,7 +2325,7 @@ namespace XmlDbAdapter
                             true, /* return new doc */
                             true /* upsert */);
 
-                                document[field.Name] = (int)far.ModifiedDocument["Counter"].AsInt32;
+                                document[field.Name] = far.ModifiedDocument["Counter"].AsInt32;
                             }
                         }
 
@@ -2649,7 +2649,7 @@ namespace XmlDbAdapter
                     if (node.ChildCount == 0)
                         return new ActionReturn();
 
-                    Schema.ComplexType ctype = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+                    Schema.ComplexType ctype = node.Schema.FindElement(node.SchemaElementName);
 
                     bool fireEvents = true;
                     if (config != null)
@@ -2728,7 +2728,7 @@ namespace XmlDbAdapter
                 {
                     string transactionID = null;
 
-                    Schema.ComplexType ctype = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+                    Schema.ComplexType ctype = node.Schema.FindElement(node.SchemaElementName);
 
                     if (ctype == null)
                     {
@@ -2736,9 +2736,9 @@ namespace XmlDbAdapter
                     }
 
                     DateTime txnStart;
-                    transactionID = GetCurrentTxn(out txnStart, ((IProvidesSchema)node).SchemaElementName);
+                    transactionID = GetCurrentTxn(out txnStart, node.SchemaElementName);
 
-                    MongoCollection<BsonDocument> coll = Owner.Owner.GetMongoCollection(((IProvidesSchema)node).SchemaElementName);
+                    MongoCollection<BsonDocument> coll = Owner.Owner.GetMongoCollection(node.SchemaElementName);
 
                     ActionReturn ret = new ActionReturn();
 
@@ -3075,7 +3075,7 @@ namespace XmlDbAdapter
                         {
                             foreach (IDataSourceNode result in idList)
                             {
-                                string fillinpred = ((IDataSource)result).GetChildData("ID").ToString();
+                                string fillinpred = result.GetChildData("ID").ToString();
                                 CPathExpression cpath1 = cpath.Clone();
                                 cpath1.AppendPredicate("ID", fillinpred);
 

@@ -556,7 +556,7 @@ namespace XmlDbAdapter
         {
             this.owner = owner;
             Source = new QuerySourceImpl();
-            ((QuerySource)Source).Owner = owner;
+            Source.Owner = owner;
             Source.NavigateRequest += new QuerySourceImpl.NavigateHandler(Source_NavigateRequest);
             Source.RealizeRequest += new QuerySourceImpl.RealizeHandler(Source_RealizeRequest);
             Source.GetDeepQueryProcessorRequest += new QuerySourceImpl.GetDeepQueryProcessorHandler(Source_GetDeepQueryProcessorRequest);
@@ -565,9 +565,9 @@ namespace XmlDbAdapter
             Source.ResolveRecordNumberRequest += new QuerySourceImpl.ResolveRecordNumberHandler(Source_ResolveRecordNumberRequest);
             Source.SetCounterSeedRequest += new QuerySourceImpl.SetCounterSeedHandler(Source_SetCounterSeedRequest);
             
-            ((QuerySource)Source).InsertAction = this;
-            ((QuerySource)Source).UpdateAction = this;
-            ((QuerySource)Source).DeleteAction = this;
+            Source.InsertAction = this;
+            Source.UpdateAction = this;
+            Source.DeleteAction = this;
             Config = owner.Config;
         }
 
@@ -1298,7 +1298,7 @@ namespace XmlDbAdapter
                                 string output=null;
                                 lock (currentType)
                                 {
-                                    ret = owner.host.RunScript(null, currentType.ExternalDataSourceAccessScript, owner, path.ToString(), (IDataSourceNode)null, false, new string[0], ref output, (string)null);
+                                    ret = owner.host.RunScript(null, currentType.ExternalDataSourceAccessScript, owner, path.ToString(), null, false, new string[0], ref output, null);
                                 }
                                 if (!ret.Successful)
                                     throw ret;
@@ -1353,7 +1353,7 @@ namespace XmlDbAdapter
                 subqueries = new Hashtable();
             if (requestDetails != null && requestDetails.GetDescendents)
             {
-                response.Result = (IDataSource)ProcessDeepDescendentsQuery(path, requestDetails);
+                response.Result = ProcessDeepDescendentsQuery(path, requestDetails);
             }
             else
             {
@@ -1366,7 +1366,7 @@ namespace XmlDbAdapter
                         isSequence = true;
                     }
                 }
-                response.Result = (IDataSource)RunSql(sql, isSequence, requestDetails.StartingAtRow, sqlParams, subqueries);
+                response.Result = RunSql(sql, isSequence, requestDetails.StartingAtRow, sqlParams, subqueries);
             }
             if (!requestDetails.IncludeRecIDs)
                 RemoveRecIDs(response.Result as IDataSource);
@@ -1409,13 +1409,13 @@ namespace XmlDbAdapter
 
             if (((ICollection)mainList).Count == 1)
             {
-                if (((IDataSource)(mainList.ItemAt(1) as IDataSourceNode)).GetChildData("NodeRecID") == null)
+                if ((mainList.ItemAt(1) as IDataSourceNode).GetChildData("NodeRecID") == null)
                     return mainList;
             }
 
             foreach (IDataSourceNode n in mainList)
             {
-                int fieldIDInt = (int)((IDataSource)n).GetChildData("NodeRecID");
+                int fieldIDInt = (int)n.GetChildData("NodeRecID");
                 byParentPath.Add(fieldIDInt.ToString(), n);
             }
 
@@ -1423,21 +1423,21 @@ namespace XmlDbAdapter
             {
                 List<IDataSourceNode> l = byParentPath.GetList(k);
                 CPathExpression rebuildExp = new CPathExpression();
-                int size = (int)((IDataSource)l[0]).GetChildData("__Size");
+                int size = (int)l[0].GetChildData("__Size");
                 int acc = 0;
                 List<CPathItem> items = new List<CPathItem>();
 
                 Hashtable parRecIDs = new Hashtable();
 
                 // the path is rebuilt incorrectly unless the root entry comes last
-                if (l.Count == 2 && ((IDataSource)l[1]).GetChildData("Parent").ToString() == "-1")
+                if (l.Count == 2 && l[1].GetChildData("Parent").ToString() == "-1")
                 {
                     l.Add(l[0]);
                     l.RemoveAt(0);
                 }
                 foreach (IDataSourceNode n in l)
                 {
-                    int rid =(int)((IDataSource)n).GetChildData("Parent");
+                    int rid =(int)n.GetChildData("Parent");
                     if (!parRecIDs.Contains(rid))
                     {
                         parRecIDs[rid]=true;
@@ -1445,10 +1445,10 @@ namespace XmlDbAdapter
                         {
                             if (acc >= size) break;
                             CPathItem item = new CPathItem();
-                            item.Name = (string)((IDataSource)n).GetChildData("F" + i);
+                            item.Name = (string)n.GetChildData("F" + i);
                             if (item.Name != null)
                             {
-                                Guid key = (Guid)((IDataSource)n).GetChildData("K" + i);
+                                Guid key = (Guid)n.GetChildData("K" + i);
                                 item.Predicate = new CPathPredicate();
                                 item.Predicate.AddPredicate("ID", key.ToString());
                                 items.Add(item);
@@ -1463,7 +1463,7 @@ namespace XmlDbAdapter
                     }
                 }
                 rebuildExp.Path = items.ToArray();
-                ((IDataSource)l[0]).Path = rebuildExp.ToString();
+                l[0].Path = rebuildExp.ToString();
                 IDataSourceNode clone = l[0];
                 if (clone is XmlInfoSet)
                 {

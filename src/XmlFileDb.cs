@@ -404,7 +404,7 @@ namespace XmlDbAdapter
 					testData.MergeDeep(data);
 					data = testData;
 
-					Schema.ComplexType nodeType = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+					Schema.ComplexType nodeType = node.Schema.FindElement(node.SchemaElementName);
 					Schema.ElementField nodef = nodeType.FindField(field);
 
 					// A field not declared on node's type stops the insert here, before anything
@@ -412,10 +412,10 @@ namespace XmlDbAdapter
 					if(nodef == null)
 						throw new ApplicationException("The path could not be resolved at " + field);
 
-					((IProvidesSchema)data).Schema = GetDatabaseSchema();
-					((IProvidesSchema)data).SchemaElementName = nodef.ComplexType;
+					data.Schema = GetDatabaseSchema();
+					data.SchemaElementName = nodef.ComplexType;
 					
-					XmlInfoSet.ApplySchema(data, ((IProvidesSchema)data).Schema.FindElement(((IProvidesSchema)data).SchemaElementName),false, true);
+					XmlInfoSet.ApplySchema(data, data.Schema.FindElement(data.SchemaElementName),false, true);
 
 					// Defaults are written after ApplySchema, so they override schema defaults for
 					// the same key.
@@ -602,7 +602,7 @@ namespace XmlDbAdapter
 		/// </summary>
 		public ActionReturn ValidateNode(XmlInfoSet oldData, IDataSourceNode node, string[] ignoredWarnings, bool updateInsert)
 		{
-			Schema.ComplexType nodeomplex = ((IProvidesSchema)node).Schema.FindElement(((IProvidesSchema)node).SchemaElementName);
+			Schema.ComplexType nodeomplex = node.Schema.FindElement(node.SchemaElementName);
 
 			if(nodeomplex == null)
 				return null;
@@ -621,7 +621,7 @@ namespace XmlDbAdapter
 			//Fire app validation
 			IDataSource valNode = node;
 
-			ActionReturn ar1 = RaiseEvent(ignoredWarnings, nodeomplex.ValidateEvent, ((IProvidesSchema)node).SchemaElementName, (string)null, null, ref valNode);
+			ActionReturn ar1 = RaiseEvent(ignoredWarnings, nodeomplex.ValidateEvent, node.SchemaElementName, (string)null, null, ref valNode);
 			if(ar1 != null && !ar1.Successful)
 			{
 				return ar1;
@@ -1139,7 +1139,7 @@ namespace XmlDbAdapter
 			/// </summary>
 			private XmlInfoSet CloneAndRemoveComplexFields(IDataSourceNode node)
 			{
-				XmlInfoSet ret = new XmlInfoSet(((IProvidesSchema)node).Schema, ((IProvidesSchema)node).SchemaElementName);
+				XmlInfoSet ret = new XmlInfoSet(node.Schema, node.SchemaElementName);
 				ret.MergePrimitiveOnly(node);
 				return ret;
 			}
@@ -1241,7 +1241,7 @@ namespace XmlDbAdapter
                             }
 
 							if(!Owner.StoreFilesInXml)
-								Owner.DBHelper.CheckForFileData(expr,updateNode, ((IProvidesSchema)updateNode).Schema.FindElement(((IProvidesSchema)updateNode).SchemaElementName), Helper.FileOperation.Update,true);
+								Owner.DBHelper.CheckForFileData(expr,updateNode, updateNode.Schema.FindElement(updateNode.SchemaElementName), Helper.FileOperation.Update,true);
 
 							// The merge happens before notification and events, so a failed
 							// UpdateEvent or ChangeEvent is returned after the stored data has
@@ -1262,8 +1262,8 @@ namespace XmlDbAdapter
                                 // GetEventSafePath; a failed result from either is returned at
                                 // once.
                                 if (config == null || (config != null && config.FireEvents))
-                                    ret2 = Owner.RaiseEvent(ignoreWarnings, ((IProvidesSchema)updateNode).Schema.FindElement(((IProvidesSchema)updateNode).SchemaElementName).UpdateEvent,
-                                        ((IProvidesSchema)updateNode).SchemaElementName, XmlFileQuery.GetEventSafePath(updateNode, path), origNode,ref temp);
+                                    ret2 = Owner.RaiseEvent(ignoreWarnings, updateNode.Schema.FindElement(updateNode.SchemaElementName).UpdateEvent,
+                                        updateNode.SchemaElementName, XmlFileQuery.GetEventSafePath(updateNode, path), origNode,ref temp);
                                 if (ret2 != null && !ret2.Successful)
                                 {
                                     return ret2;
@@ -1271,8 +1271,8 @@ namespace XmlDbAdapter
 
                                 ActionReturn ret3 = null;
                                 if (config == null || (config != null && config.FireEvents))
-                                    ret3 = Owner.RaiseEvent(ignoreWarnings, ((IProvidesSchema)updateNode).Schema.FindElement(((IProvidesSchema)updateNode).SchemaElementName).ChangeEvent,
-                                        ((IProvidesSchema)updateNode).SchemaElementName, XmlFileQuery.GetEventSafePath(updateNode, path), origNode, ref temp);
+                                    ret3 = Owner.RaiseEvent(ignoreWarnings, updateNode.Schema.FindElement(updateNode.SchemaElementName).ChangeEvent,
+                                        updateNode.SchemaElementName, XmlFileQuery.GetEventSafePath(updateNode, path), origNode, ref temp);
                                 if (ret3 != null && !ret3.Successful)
                                 {
                                     return ret3;
@@ -1306,14 +1306,14 @@ namespace XmlDbAdapter
                             // need their own insert actions.
                             if(config != null && config.IsDeep)
                             {
-                                XmlInfoSet ret1=new XmlInfoSet(((IProvidesSchema)insertNode).Schema,((IProvidesSchema)insertNode).SchemaElementName);
+                                XmlInfoSet ret1=new XmlInfoSet(insertNode.Schema,insertNode.SchemaElementName);
                                 ret1.ImportData(insertNode);
                                 insertNode = ret1;
                             }
                             else
                                 insertNode = CloneAndRemoveComplexFields(insertNode);
 
-							Schema.ComplexType ctype = ((IProvidesSchema)insertNode).Schema.FindElement(((IProvidesSchema)insertNode).SchemaElementName);
+							Schema.ComplexType ctype = insertNode.Schema.FindElement(insertNode.SchemaElementName);
 							
 							if(!Owner.StoreFilesInXml)
 								Owner.DBHelper.CheckForFileData(expr,insertNode,ctype, Helper.FileOperation.Insert, true);
@@ -1346,7 +1346,7 @@ namespace XmlDbAdapter
 										current++;
 										Owner.Counters[ctype.Name] = current;
 									}
-									insertNode.InternalSet(counterField, (int)current);
+									insertNode.InternalSet(counterField, current);
 								}
 
 							// Create permission is checked against the request path unless
@@ -1405,8 +1405,8 @@ namespace XmlDbAdapter
 							
 							if(!CPathExpression.IsRoot(path))
 								expr2.GetLastPathItem().GetPredicate().AddPredicate(
-									((IProvidesSchema)insertNode).Schema.FindElement(
-									((IProvidesSchema)insertNode).SchemaElementName).PrimaryKey.Field1, id);
+									insertNode.Schema.FindElement(
+									insertNode.SchemaElementName).PrimaryKey.Field1, id);
 							// The change event gets an empty info set of the same type as old
 							// data, which marks the record as new.
 							IDataSource newData = CloneAndRemoveComplexFields(insertNode);
@@ -1414,8 +1414,8 @@ namespace XmlDbAdapter
                             {
                                 ActionReturn ret1=null;
                                 if (config == null || (config != null && config.FireEvents))
-                                    ret1 = Owner.RaiseEvent(ignoreWarnings, ((IProvidesSchema)insertNode).Schema.FindElement(((IProvidesSchema)insertNode).SchemaElementName).ChangeEvent,
-                                        ((IProvidesSchema)insertNode).SchemaElementName, expr2.ToString(true), new XmlInfoSet(((IProvidesSchema)insertNode).Schema, ((IProvidesSchema)insertNode).SchemaElementName), ref newData);
+                                    ret1 = Owner.RaiseEvent(ignoreWarnings, insertNode.Schema.FindElement(insertNode.SchemaElementName).ChangeEvent,
+                                        insertNode.SchemaElementName, expr2.ToString(true), new XmlInfoSet(insertNode.Schema, insertNode.SchemaElementName), ref newData);
                                 if (ret1 != null && !ret1.Successful)
                                     return ret1;
                             }
@@ -1443,7 +1443,7 @@ namespace XmlDbAdapter
 								{
                                     CPathExpression _path = CPathExpression.Compile(path);
 									bool noQuery;
-                                    Schema.ComplexType ret1 = ((IProvidesSchema)origNode).Schema.FindElement(((IProvidesSchema)origNode).SchemaElementName);
+                                    Schema.ComplexType ret1 = origNode.Schema.FindElement(origNode.SchemaElementName);
                                     if (!Owner.host.GetSecurityManager().GetPermissions(Owner, ref _path, ret1, out noQuery, false).Delete)
                                         throw new ApplicationException("Permission Denied");
                                     if (noQuery)

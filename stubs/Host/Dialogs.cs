@@ -61,7 +61,7 @@ namespace Host
             {
                 fileName.Text = answer;
                 // Clicked after Tick returns, so a prompt it opens (overwrite?) gets its own Tick.
-                f.BeginInvoke((Action)accept.PerformClick);
+                f.BeginInvoke(accept.PerformClick);
             }
         }
 

@@ -274,7 +274,7 @@ namespace SaxdaAPI
 					continue;
 				}
 				if ("".Equals(v))
-					v = f.Sequence ? (object)new XmlSequence() : new XmlInfoSet();
+					v = f.Sequence ? new XmlSequence() : new XmlInfoSet();
 				if (f.Sequence && v is XmlInfoSet)
 				{
 					XmlSequence seq = new XmlSequence();
@@ -652,7 +652,7 @@ namespace SaxdaAPI
 				if (c.Name.LocalName == Header)
 					continue;
 				string name = XmlConvert.DecodeName(c.Name.LocalName);
-				object v = c.HasElements ? (object)Build(c) : c.Value;
+				object v = c.HasElements ? Build(c) : c.Value;
 				if (!node.Contains(name))
 				{
 					node[name] = v;

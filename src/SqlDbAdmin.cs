@@ -29,7 +29,7 @@ namespace XmlDbAdapter {
 	/// fields whenever its OverrideDefaults is set.
 	/// </summary>
 	[Serializable]
-	public class SqlDbAdmin : UserControl, ICeliumClient, ISupportsUserSettings {
+	public partial class SqlDbAdmin : UserControl, ICeliumClient, ISupportsUserSettings {
 		/// <summary>
 		/// Record built by AddForeignKey that pairs a complex type and one of its fields with the
 		/// table that field links to.
@@ -247,7 +247,7 @@ namespace XmlDbAdapter {
 									if (tdef.OrgCType.OwnerSchema.CreateDate == null) {
 										tdef.OrgCType.OwnerSchema.CreateDate = DateTime.Now.ToString();
 									}
-									dt = SqlDbAdmin2.DateParse( tdef.OrgCType.OwnerSchema.CreateDate );
+									dt = DateParse( tdef.OrgCType.OwnerSchema.CreateDate );
 								}
 
 								SortColumn scol = new SortColumn();
@@ -1614,7 +1614,7 @@ namespace XmlDbAdapter {
 				// When a stored schema's model is built by its date and the current one with
 				// forceCreateDateToNow, the diff moves an older database to the newest index
 				// layout.
-				DateTime connectDate = schema.CreateDate == null ? DateTime.Now : SqlDbAdmin2.DateParse( schema.CreateDate );
+				DateTime connectDate = schema.CreateDate == null ? DateTime.Now : DateParse( schema.CreateDate );
 
 				if (forceCreateDateToNow) {
 					connectDate = DateTime.Now;
@@ -1748,7 +1748,7 @@ namespace XmlDbAdapter {
 				sdef.Fields.Add( new TableDef.FieldDef( "PendingActionTitle", "nvarchar(512)", true, typeof( string ), null ) );
 				// The width of PendingActionFocusPath depends on the schema's CreateDate relative
 				// to a fixed cutoff: nvarchar(512) before it and nvarchar(3999) after.
-				if (SqlDbAdmin2.DateParse( schema.CreateDate ) < new DateTime( 2012, 3, 27, 9, 29, 0 ) ) {
+				if (DateParse( schema.CreateDate ) < new DateTime( 2012, 3, 27, 9, 29, 0 ) ) {
 					sdef.Fields.Add( new TableDef.FieldDef( "PendingActionFocusPath", "nvarchar(512)", true, typeof( string ), null ) );
 				} else {
 					sdef.Fields.Add( new TableDef.FieldDef( "PendingActionFocusPath", "nvarchar(3999)", true, typeof( string ), null ) );
@@ -1773,7 +1773,7 @@ namespace XmlDbAdapter {
 		/// </summary>
 		private void CreatePathIndexTables( Schema schema, DatabaseDef ddef, bool forceCreateDateToNow ) {
 			foreach (Schema.ComplexType ctype in schema.ElementDefinitions.Values) {
-				DateTime createDate = SqlDbAdmin2.DateParse( schema.CreateDate );
+				DateTime createDate = DateParse( schema.CreateDate );
 				TableDef tdef = new TableDef();
 				tdef.Name = GetTableName( ctype.Name ) + "__PX";
 				tdef.OrgCType = ctype;
@@ -2160,7 +2160,7 @@ namespace XmlDbAdapter {
 								File.Delete(tempName);
 							}
 
-							DateTime connectDate = previousSchema.CreateDate == null ? DateTime.Now : SqlDbAdmin2.DateParse(previousSchema.CreateDate);
+							DateTime connectDate = previousSchema.CreateDate == null ? DateTime.Now : DateParse(previousSchema.CreateDate);
 
 							// The previous model keeps the layout chosen by the stored schema's
 							// CreateDate, so layout differences show up as index changes.

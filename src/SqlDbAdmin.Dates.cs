@@ -8,7 +8,7 @@ using System.Globalization;
 
 namespace XmlDbAdapter
 {
-    public static class SqlDbAdmin2
+    public partial class SqlDbAdmin
     {
         public static DateTime DateParse(string s)
         {

@@ -236,8 +236,6 @@ namespace XmlDbAdapter
                     // ID.
                     if (Owner != null && ((XmlFileDb)Owner).OptimizeQueries && cache != null)
                     {
-                        cache = cache.ToString();
-
                         Hashtable h2 = node.GetChildData(childName + "__SEQCACHE") as Hashtable;
 
                         if (h2 == null || h2.Count != ((IDataSourceSequence)data).Count)
@@ -418,9 +416,9 @@ namespace XmlDbAdapter
                     fieldNames.Count == 0 ? null : ((string[])fieldNames.ToArray(typeof(string))), 
                     true, request.ChangesOnly);
 
-                            // fals becomes true when any requested field asks for its BLOB data to
-                            // be streamed.
-                            bool fals = false;
+                            // streamBlobData becomes true when any requested field asks for its BLOB
+                            // data to be streamed.
+                            bool streamBlobData = false;
 
                             if (request.Fields != null)
                             {
@@ -430,7 +428,7 @@ namespace XmlDbAdapter
                                 {
                                     if (f.DownloadBLOBData == FieldReference.BlobAction.Stream)
                                     {
-                                        fals = true;
+                                        streamBlobData = true;
                                         break;
                                     }
                                 }
@@ -438,7 +436,7 @@ namespace XmlDbAdapter
 
 						    // && binds tighter than ||, so file requests run when DownloadFileData
 						    // is set or any field streams a BLOB; request is never null here.
-						    if (request != null && request.DownloadFileData || fals == true)
+						    if (request != null && request.DownloadFileData || streamBlobData == true)
                                 ((XmlFileDb)Owner).DBHelper.ProcessFileRequests(newnode, request);
 
 				} 

@@ -191,10 +191,6 @@ namespace XmlDbAdapter
 			CPathExpression pathForEvent = pathExpr.Clone();
 			if (!CPathExpression.IsRoot(path))
 				pathForEvent.GetLastPathItem().GetPredicate().Replace(data.Schema.FindElement(data.SchemaElementName).PrimaryKey.Field1, id);
-	
-			CPathExpression pathForEvent2 = pathForEvent.Clone();
-			if (!CPathExpression.IsRoot(path))
-				pathForEvent2.GetLastPathItem().GetPredicate().Replace(data.Schema.FindElement(data.SchemaElementName).PrimaryKey.Field1, id);
 
 			//This clone is because the data node will get given away to whatever happens to it,
 			//but we need the original for the change event.
@@ -202,11 +198,11 @@ namespace XmlDbAdapter
 
 			ActionReturn ret;
 
-            ret = RaiseEvent(ignoreWarnings, data.Schema.FindElement(data.SchemaElementName).InsertEvent, data.SchemaElementName, pathForEvent2, new XmlInfoSet(data.Schema, data.SchemaElementName), ref clonedData);
+            ret = RaiseEvent(ignoreWarnings, data.Schema.FindElement(data.SchemaElementName).InsertEvent, data.SchemaElementName, pathForEvent, new XmlInfoSet(data.Schema, data.SchemaElementName), ref clonedData);
 			if (ret != null && !ret.Successful)
 				return ret;
 
-			ret = RaiseEvent(ignoreWarnings, data.Schema.FindElement(data.SchemaElementName).ChangeEvent, data.SchemaElementName, pathForEvent2, new XmlInfoSet(data.Schema, data.SchemaElementName), ref clonedData);
+			ret = RaiseEvent(ignoreWarnings, data.Schema.FindElement(data.SchemaElementName).ChangeEvent, data.SchemaElementName, pathForEvent, new XmlInfoSet(data.Schema, data.SchemaElementName), ref clonedData);
 			if (ret != null && !ret.Successful)
 				return ret;
 
@@ -1134,10 +1130,8 @@ namespace XmlDbAdapter
             return LoadTransactionStream(sess, errors, reader, merge, contextPath, false, false, null, true, raiseEvents);
         }
 
-        public IDataSourceNode LoadTransactionStream(IQuerySourceSession sess, List<string> errors, StreamReader reader, bool merge, CPathExpression contextPath, bool failOnFirstError, bool justReplaceIDs, Dictionary<string, string> idReplacements, bool closeStream, bool raiseEvents)
+        public IDataSourceNode LoadTransactionStream(IQuerySourceSession sess, List<string> errors, StreamReader reader, bool merge, CPathExpression contextPath, bool failOnFirstError, bool justCollectIDs, Dictionary<string, string> idReplacements, bool closeStream, bool raiseEvents)
         {
-            bool justCollectIDs = justReplaceIDs;
-
             IDataSourceNode firstNode = null;
 
             //Nested folder index by path.
@@ -1532,10 +1526,10 @@ namespace XmlDbAdapter
                             //append a version number to it
                             newValue = newValue.ToString() + (suffix == 1 ? "" : (suffix.ToString() ?? ""));
 
-                            CPathExpression srcHost = CPathExpression.Compile(path);
-                            srcHost.AppendPredicate(keyField.Field1, newValue);
+                            CPathExpression candidatePath = CPathExpression.Compile(path);
+                            candidatePath.AppendPredicate(keyField.Field1, newValue);
 
-                            value2 = host.RunSnapshotQueryNode(source.StartSession(), srcHost, null);
+                            value2 = host.RunSnapshotQueryNode(source.StartSession(), candidatePath, null);
                             suffix++;
                         }
                         while (value2 != null);

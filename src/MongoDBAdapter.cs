@@ -1604,7 +1604,7 @@ namespace XmlDbAdapter
                 List<string> mongoRetFields = new List<string>();
                 Hashtable fieldList2 = new Hashtable();
                 Hashtable multiFields = new Hashtable();
-                List<string> groupFields = new List<string>();
+                List<string> skippedBlobFields = new List<string>();
                 bool aggregate = false;
                 List<string> groupsFields = new List<string>();
                 List<FieldReference> aggrFields = new List<FieldReference>();
@@ -1631,7 +1631,7 @@ namespace XmlDbAdapter
                         if (qried.SpecialField == Schema.ElementField.SpecialFieldOptions.Blob &&
                             !requestDetails.DownloadFileData && field.DownloadBLOBData != FieldReference.BlobAction.Include)
                         {
-                            groupFields.Add(field.FieldName);
+                            skippedBlobFields.Add(field.FieldName);
                         }
 
                         if (field.GroupBy)

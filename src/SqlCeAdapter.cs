@@ -235,7 +235,7 @@ namespace XmlDbAdapter
                     try
                     {
                         IDbCommand icmd = null;
-                        Int64 itest = -1;
+                        Int64 newRecID = -1;
                         try
                         {
                             // The command is built with the insert text but first reused for the
@@ -270,14 +270,13 @@ namespace XmlDbAdapter
                             }
                             catch (Exception oo)
                             {
-                                SqlCeException xoo = oo as SqlCeException;
                                 throw;
                             }
                             // @@identity gives the last identity produced on this connection, so
                             // it must be read before the path-index inserts, which could produce
                             // identities of their own.
                             icmd.CommandText = "select @@identity";
-                            itest = (Int64)Convert.ChangeType(icmd.ExecuteScalar(), typeof(Int64));
+                            newRecID = (Int64)Convert.ChangeType(icmd.ExecuteScalar(), typeof(Int64));
                             // Clears the insert's parameters so the path-index statements are
                             // bound only to their own values and @node.
                             icmd.Parameters.Clear();
@@ -288,7 +287,7 @@ namespace XmlDbAdapter
                             string paths = CreatePathIndexInsertSql(path, node, parameters);
                             IDbDataParameter nodeId = CreateSqlParameter("node", System.Data.SqlDbType.Int);
                             // Ties every path-index row to the record just inserted.
-                            nodeId.Value = itest;
+                            nodeId.Value = newRecID;
                             parameters.Add(nodeId);
                             foreach (IDbDataParameter p in parameters)
                             { icmd.Parameters.Add(p); }

@@ -71,7 +71,7 @@ namespace XmlDbAdapter {
 
 			/// <summary>
 			/// A PRIMARY KEY, UNIQUE or FOREIGN KEY constraint. Type is null exactly for foreign
-			/// keys, which is how ContraintFilterForeignKeys and GetSqlText tell them apart.
+			/// keys, which is how ConstraintFilterForeignKeys and GetSqlText tell them apart.
 			/// </summary>
 			internal class ConstraintDef : StateItem {
 				public string Type;
@@ -698,7 +698,7 @@ namespace XmlDbAdapter {
 			/// true returns only foreign keys (Type null), and false returns only PRIMARY KEY and
 			/// UNIQUE constraints. Every item in the list must be a ConstraintDef.
 			/// </summary>
-			public StateItemList<TableDef.ConstraintDef> ContraintFilterForeignKeys( bool includeExclude ) {
+			public StateItemList<TableDef.ConstraintDef> ConstraintFilterForeignKeys( bool includeExclude ) {
 				StateItemList<TableDef.ConstraintDef> list = new StateItemList<TableDef.ConstraintDef>( this.Key );
 				foreach (StateItem item in this) {
 					TableDef.ConstraintDef c = (TableDef.ConstraintDef)item;
@@ -916,7 +916,7 @@ namespace XmlDbAdapter {
 				if(this.Adapter.GetSupportedFeatures().SupportsForeignKeys) {
 					foreach (TableDef td in ddef.Tables) {
 						if (td.State == ChangeStatus.Update || td.State == ChangeStatus.Delete) {
-							foreach (TableDef.ConstraintDef cd in td.Constraints.ContraintFilterForeignKeys( true )) {
+							foreach (TableDef.ConstraintDef cd in td.Constraints.ConstraintFilterForeignKeys( true )) {
 								if (cd.State == ChangeStatus.Update || cd.State == ChangeStatus.Delete) {
 									AddSql( output, IgnoreFKErrors( td.Name, cd.Name, "ALTER TABLE [" + td.Name + "] DROP CONSTRAINT [" + cd.Name + "]" ) );
 								}
@@ -947,7 +947,7 @@ namespace XmlDbAdapter {
 				}
 				foreach (TableDef td in ddef.Tables) {
 					if (td.State == ChangeStatus.Update || td.State == ChangeStatus.Delete) {
-						foreach (TableDef.ConstraintDef c in td.Constraints.ContraintFilterForeignKeys( false )) {
+						foreach (TableDef.ConstraintDef c in td.Constraints.ConstraintFilterForeignKeys( false )) {
 							if (c.State == ChangeStatus.Update || c.State == ChangeStatus.Delete) {
 								AddSql( output, IgnoreFKErrors( td.Name, c.Name, "ALTER TABLE [" + td.Name + "] DROP CONSTRAINT [" + c.Name + "]" ) );
 							}
@@ -1147,7 +1147,7 @@ namespace XmlDbAdapter {
 				// create all constraints except foreign key ones
 				foreach (TableDef table in ddef.Tables) {
 					if (table.State != ChangeStatus.Delete) {
-						foreach (TableDef.ConstraintDef cdef in table.Constraints.ContraintFilterForeignKeys( false )) {
+						foreach (TableDef.ConstraintDef cdef in table.Constraints.ConstraintFilterForeignKeys( false )) {
 							if (cdef.State == ChangeStatus.Add || cdef.State == ChangeStatus.Update) {
 								AddSql( output, "ALTER TABLE [" + table.Name + "] ADD CONSTRAINT " + cdef.GetSqlText( table ) );
 							}
@@ -1158,7 +1158,7 @@ namespace XmlDbAdapter {
 				if (this.Adapter.GetSupportedFeatures().SupportsForeignKeys) {
 					foreach (TableDef table in ddef.Tables) {
 						if (table.State != ChangeStatus.Delete) {
-							foreach (TableDef.ConstraintDef cdef in table.Constraints.ContraintFilterForeignKeys( true )) {
+							foreach (TableDef.ConstraintDef cdef in table.Constraints.ConstraintFilterForeignKeys( true )) {
 								if (cdef.State == ChangeStatus.Add || cdef.State == ChangeStatus.Update) {
 									// WITH NOCHECK adds the foreign key without checking existing
 									// rows, so copied rows that point at missing parents do not
@@ -1467,7 +1467,7 @@ namespace XmlDbAdapter {
 				}
 				ddef.Tables.Add( tdef );
 			}
-			Hashtable pathsByField = new Hashtable();
+			Hashtable pathsByFieldByPath = new Hashtable();
 
 			foreach (Schema.ComplexType ctype in schema.ElementDefinitions.Values) {
 				List<string> idxPaths = new List<string>();
@@ -1476,7 +1476,7 @@ namespace XmlDbAdapter {
 				TableDef tdef = new TableDef();
 				tdef.OrgCType = ctype;
 				tdef.Name = GetTableName( ctype.Name );
-				Hashtable pathsByFieldByPath = new Hashtable();
+				Hashtable pathsByField = new Hashtable();
 				// Fields are read in GetSortedFields order, and primitive fields become nullable
 				// columns of the mapped SQL type.
 				foreach (Schema.ElementField field in ctype.GetSortedFields()) {
@@ -1511,15 +1511,15 @@ namespace XmlDbAdapter {
 						} else {
 							path = "/";
 						}
-						// Fills pathsByFieldByPath with the resolved links of this type's fields,
+						// Fills pathsByField with the resolved links of this type's fields,
 						// so that GetForeignLinkTable below receives the other fields' paths.
-						ConstructPathsByField( pathsByFieldByPath, path, field.Parent, pathsByField, ctype.OwnerSchema, ctype.OwnerSchema.Root.Name );
-						pathsByField[path] = pathsByFieldByPath;
+						ConstructPathsByField( pathsByField, path, field.Parent, pathsByFieldByPath, ctype.OwnerSchema, ctype.OwnerSchema.Root.Name );
+						pathsByFieldByPath[path] = pathsByField;
 
 						CPathExpression path2;
 						Schema.ComplexType foreignType;
 						try {
-							field.GetForeignLinkTable( null, null, path, pathsByFieldByPath, null, null, out path2, out foreignType, schema, schema.Root.Name, null, true, null );
+							field.GetForeignLinkTable( null, null, path, pathsByField, null, null, out path2, out foreignType, schema, schema.Root.Name, null, true, null );
 						}
 						catch (Exception ex) {
 							host.DebugTrace( "SqlDbAdmin", "The foreign link syntax for '" + field.Name + "' of type '" + ctype.Name + "' is invalid: " + ex.Message );
@@ -1527,7 +1527,7 @@ namespace XmlDbAdapter {
 							foreignType = null;
 						}
 						if (path2 != null) {
-							pathsByFieldByPath[field.Name] = path2.ToString();
+							pathsByField[field.Name] = path2.ToString();
 						}
 						tdef.Fields.Add( new TableDef.FieldDef( field.Name + ForeignTableLinkFieldSuffix, "int", true, typeof( Int32 ), null ) );
 						if (foreignType != null) {
@@ -1724,10 +1724,10 @@ namespace XmlDbAdapter {
 				// CheckForUpgrades reads it back and also accepts plain XML that starts with <.
 				string tempFile = host.GetTempFileName();
 				host.WriteObjectAsXml( true, tempFile, schema );
-				byte[] bcolHex = System.IO.File.ReadAllBytes( tempFile );
+				byte[] schemaBytes = System.IO.File.ReadAllBytes( tempFile );
 				System.IO.File.Delete( tempFile );
-				string hexVal = Convert.ToBase64String( bcolHex );
-				h["SchemaXml"] = hexVal;
+				string schemaBase64 = Convert.ToBase64String( schemaBytes );
+				h["SchemaXml"] = schemaBase64;
 				h["SchemaVersion"] = schema.Version;
 				ddef.Tables.Add( cdef );
 

@@ -319,9 +319,9 @@ namespace XmlDbAdapter
                         selectStmt += ", PI.*, PI.Size as [__Size]";
                 }
                 
-                string orderBy = "";
+                string outerApplies = "";
                 if (outerApply.Length > 0)
-                    orderBy = " " + outerApply.ToString().Trim(new char[] { ',' }) + " ";
+                    outerApplies = " " + outerApply.ToString().Trim(new char[] { ',' }) + " ";
                 
                 sess.currentType = ctype;
                 sess.AddWhere(null, null, predicate, "MT", null, sqlParams);
@@ -336,7 +336,7 @@ namespace XmlDbAdapter
                 string strSql = "select " + sqlTop + selectStmt +
                         " from [" + owner.GetTableName(ctype.Name) +
                         "] as MT " +
-                        pxJoin + orderBy +
+                        pxJoin + outerApplies +
                         " where MT._RecID in (" +
 
                         owner.CreatePathIndexSelectSql(path, ctype, BaseSqlAdapter.PathIndexQuery.RecID, new List<string>(), null, true, null) +
@@ -847,8 +847,8 @@ namespace XmlDbAdapter
                                 {
                                     if (rhsVal != null)
                                     {
-                                        DateTime equality = DateTime.Parse(rhsVal.ToString().Trim(new char[] { '\'' }), CultureInfo.InvariantCulture);
-                                        if (equality.Equals(Radeo.Utilities.Utility.NullDate))
+                                        DateTime rhsDate = DateTime.Parse(rhsVal.ToString().Trim(new char[] { '\'' }), CultureInfo.InvariantCulture);
+                                        if (rhsDate.Equals(Radeo.Utilities.Utility.NullDate))
                                         {
                                             if (item.Comparator == "!=")
                                                 orNotNull = true;
@@ -1274,8 +1274,8 @@ namespace XmlDbAdapter
             string uniq = table + "." + userName;
             if (owner.translatedFields.Contains(uniq))
             {
-                string junk = (string)owner.translatedFields[uniq];
-                return junk.Split(new char[] { '.' })[1];
+                string translated = (string)owner.translatedFields[uniq];
+                return translated.Split(new char[] { '.' })[1];
             }
 
             return userName;
@@ -1405,7 +1405,7 @@ namespace XmlDbAdapter
             }
             IDataSourceSequence mainList = results[0];
             XmlSequence populatedList = new XmlSequence(true);
-            Radeo.Utilities.DupDictionary<String, IDataSourceNode> byParentPath = new Radeo.Utilities.DupDictionary<string, IDataSourceNode>();
+            Radeo.Utilities.DupDictionary<String, IDataSourceNode> byNodeRecID = new Radeo.Utilities.DupDictionary<string, IDataSourceNode>();
 
             if (((ICollection)mainList).Count == 1)
             {
@@ -1416,12 +1416,12 @@ namespace XmlDbAdapter
             foreach (IDataSourceNode n in mainList)
             {
                 int fieldIDInt = (int)n.GetChildData("NodeRecID");
-                byParentPath.Add(fieldIDInt.ToString(), n);
+                byNodeRecID.Add(fieldIDInt.ToString(), n);
             }
 
-            foreach (string k in byParentPath.Keys)
+            foreach (string k in byNodeRecID.Keys)
             {
-                List<IDataSourceNode> l = byParentPath.GetList(k);
+                List<IDataSourceNode> l = byNodeRecID.GetList(k);
                 CPathExpression rebuildExp = new CPathExpression();
                 int size = (int)l[0].GetChildData("__Size");
                 int acc = 0;
@@ -1464,15 +1464,15 @@ namespace XmlDbAdapter
                 }
                 rebuildExp.Path = items.ToArray();
                 l[0].Path = rebuildExp.ToString();
-                IDataSourceNode clone = l[0];
-                if (clone is XmlInfoSet)
+                IDataSourceNode node = l[0];
+                if (node is XmlInfoSet)
                 {
-                    ((XmlInfoSet)clone).Remove("Parent");
-                    ((XmlInfoSet)clone).Remove("NodeRecID");
-                    ((XmlInfoSet)clone).Remove("Size");
-                    ((XmlInfoSet)clone).Remove("__Size");
+                    ((XmlInfoSet)node).Remove("Parent");
+                    ((XmlInfoSet)node).Remove("NodeRecID");
+                    ((XmlInfoSet)node).Remove("Size");
+                    ((XmlInfoSet)node).Remove("__Size");
                 }
-                populatedList.Add(clone);
+                populatedList.Add(node);
             }
             return populatedList;
         }
@@ -1595,14 +1595,14 @@ namespace XmlDbAdapter
                 origPath = PrepareRealizeProcessTagOptions(path, origPath);
             }
 
-            string baseType = GetAlias(owner.GetTableName(ctype.Name));
-            sql = string.Format("select *** from [{0}] {1}{2} ", owner.GetTableName(ctype.Name), baseType, GetLocks(requestDetails, ctype));
+            string baseAlias = GetAlias(owner.GetTableName(ctype.Name));
+            sql = string.Format("select *** from [{0}] {1}{2} ", owner.GetTableName(ctype.Name), baseAlias, GetLocks(requestDetails, ctype));
 
             List<string> groupBys;
             bool hasAggregates;
             bool hasGroup;
             string fields;
-            baseType=ProcessFieldList(ctype, requestDetails, subqueries, baseType, out groupBys, out fields, out hasAggregates, out hasGroup);
+            baseAlias=ProcessFieldList(ctype, requestDetails, subqueries, baseAlias, out groupBys, out fields, out hasAggregates, out hasGroup);
 
             if (requestDetails.RowsToReturn > 0)
             {
@@ -1849,7 +1849,7 @@ namespace XmlDbAdapter
                 if (!first && appendSortStatement)
                     sOrder.Append(", ");
 
-                RestrictionDef restric = null;
+                RestrictionDef restriction = null;
                 string sortCol = null;
                 if (column.GetColumn() == null)
                     sortCol = column.ColumnID;
@@ -1858,12 +1858,12 @@ namespace XmlDbAdapter
                 ElementField fld = ctype.FindField(sortCol);
                 if (fld != null && fld.SpecialField == ElementField.SpecialFieldOptions.ExternalID)
                     sortCol = "_RecID";
-                restric = fld == null ? null : fld.Restrictions;
+                restriction = fld == null ? null : fld.Restrictions;
                     
 
-                if (restric != null)
+                if (restriction != null)
                 {
-                    string tblName = owner.GetTableName("Enum_" + restric.ID);
+                    string tblName = owner.GetTableName("Enum_" + restriction.ID);
                     // sk columns not in schema must be referred to with their alias? to be sure
                     string forTable = GetAlias(owner.GetTableName(ctype.Name));
                     if (outerApply != null)
@@ -2122,11 +2122,11 @@ namespace XmlDbAdapter
                             IDataSource child = (IDataSource)node.GetChildData(field.Name); 
                             if (child is IDataSourceNode)
                             {
-                                XmlSequence or = new XmlSequence();
-                                or.Schema = node.Schema;
-                                or.SchemaElementName = field.ComplexType;
-                                or.Add(child as IDataSourceNode);
-                                child = or;
+                                XmlSequence wrapper = new XmlSequence();
+                                wrapper.Schema = node.Schema;
+                                wrapper.SchemaElementName = field.ComplexType;
+                                wrapper.Add(child as IDataSourceNode);
+                                child = wrapper;
                             }
                             CollectTerminalNodesForDelete(newPath, child as IDataSourceSequence, paths);
                         }

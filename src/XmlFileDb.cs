@@ -602,26 +602,26 @@ namespace XmlDbAdapter
 		/// </summary>
 		public ActionReturn ValidateNode(XmlInfoSet oldData, IDataSourceNode node, string[] ignoredWarnings, bool updateInsert)
 		{
-			Schema.ComplexType nodeomplex = node.Schema.FindElement(node.SchemaElementName);
+			Schema.ComplexType nodeComplex = node.Schema.FindElement(node.SchemaElementName);
 
-			if(nodeomplex == null)
+			if(nodeComplex == null)
 				return null;
 			
 			//Validate for mandatory fields
 			if(!updateInsert)
 			{        
-				ActionReturn fldVal = CheckMandatoryFields(node, nodeomplex);
+				ActionReturn fldVal = CheckMandatoryFields(node, nodeComplex);
 				if(fldVal != null)
 					return fldVal;
 			}
 
-			if(!host.IsEventHandled(nodeomplex.ValidateEvent))
+			if(!host.IsEventHandled(nodeComplex.ValidateEvent))
 				return null;
 
 			//Fire app validation
 			IDataSource valNode = node;
 
-			ActionReturn ar1 = RaiseEvent(ignoredWarnings, nodeomplex.ValidateEvent, node.SchemaElementName, (string)null, null, ref valNode);
+			ActionReturn ar1 = RaiseEvent(ignoredWarnings, nodeComplex.ValidateEvent, node.SchemaElementName, (string)null, null, ref valNode);
 			if(ar1 != null && !ar1.Successful)
 			{
 				return ar1;
@@ -1221,12 +1221,12 @@ namespace XmlDbAdapter
 							
 							if(Owner.CheckPermissions)
 							{
-                                Schema.ComplexType ret1 = origNode.Schema.FindElement(origNode.SchemaElementName);
+                                Schema.ComplexType nodeType = origNode.Schema.FindElement(origNode.SchemaElementName);
                                 CPathExpression _path = CPathExpression.Compile(path);
 								bool noQuery;
                                 // Edit permission is required, and a noQuery result also denies
                                 // the update.
-                                if (!Owner.host.GetSecurityManager().GetPermissions(Owner, ref _path, ret1, out noQuery, false).Edit)
+                                if (!Owner.host.GetSecurityManager().GetPermissions(Owner, ref _path, nodeType, out noQuery, false).Edit)
                                     throw new ApplicationException("Permission Denied");
                                 if (noQuery)
                                     throw new ApplicationException("Permission Denied");
@@ -1443,8 +1443,8 @@ namespace XmlDbAdapter
 								{
                                     CPathExpression _path = CPathExpression.Compile(path);
 									bool noQuery;
-                                    Schema.ComplexType ret1 = origNode.Schema.FindElement(origNode.SchemaElementName);
-                                    if (!Owner.host.GetSecurityManager().GetPermissions(Owner, ref _path, ret1, out noQuery, false).Delete)
+                                    Schema.ComplexType nodeType = origNode.Schema.FindElement(origNode.SchemaElementName);
+                                    if (!Owner.host.GetSecurityManager().GetPermissions(Owner, ref _path, nodeType, out noQuery, false).Delete)
                                         throw new ApplicationException("Permission Denied");
                                     if (noQuery)
                                         throw new ApplicationException("Permission Denied");
@@ -1666,24 +1666,24 @@ namespace XmlDbAdapter
 			ref object bookmark, int itemsToReturn, bool highPriority)
 		{
 			//first resolve path for catalog
-			SearchablePath rootPath = null;
+			SearchablePath catalog = null;
 			foreach(SearchablePath sp in this.SearchCatalogs)
 				if(catalogName == Radeo.Utilities.Utility.ToString(sp.Title))
 				{
-					rootPath = sp;
+					catalog = sp;
 					break;
 				}
-			if(rootPath == null)
+			if(catalog == null)
 				throw new ApplicationException("The catalog " + catalogName + " was not found");
 
 			object[] ret;
-			host.RunSnapshotQuery(StartSession(), CPathExpression.Compile(rootPath.RootPath), null, out ret, true);
+			host.RunSnapshotQuery(StartSession(), CPathExpression.Compile(catalog.RootPath), null, out ret, true);
 
 			int index=0;
 			if(bookmark==null)
 				bookmark=0;
 			int scanned = 0;
-			CPathExpression xpath = CPathExpression.Compile(rootPath.RootPath);
+			CPathExpression xpath = CPathExpression.Compile(catalog.RootPath);
 			StartSearch(cookie, ret, results, expr,ref index, ref bookmark, highPriority, (int)bookmark, ref itemsToReturn,ref scanned, xpath);
 		}
 

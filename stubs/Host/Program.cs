@@ -197,41 +197,41 @@ namespace Host
 
         static void Run(string line)
         {
-            List<string> a = Split(line, line.StartsWith("insert ") || line.StartsWith("update ") || line.StartsWith("set ") ? 3 : line.StartsWith("action ") ? 4 : int.MaxValue);
-            Dictionary<string, string> opt = a.Skip(2).Where(x => Regex.IsMatch(x, @"^\w+=")).ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => x.Substring(x.IndexOf('=') + 1));
+            List<string> words = Split(line, line.StartsWith("insert ") || line.StartsWith("update ") || line.StartsWith("set ") ? 3 : line.StartsWith("action ") ? 4 : int.MaxValue);
+            Dictionary<string, string> opt = words.Skip(2).Where(x => Regex.IsMatch(x, @"^\w+=")).ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => x.Substring(x.IndexOf('=') + 1));
             string rootType;
-            switch (a[0])
+            switch (words[0])
             {
                 case "query":
                     QuerySource.QueryRequestDetails request = Request(opt);
-                    Print(QueryEngineHost.Run(Comp<IQuerySourceSession>().StartSession(), CPathExpression.Compile(a[1]), request), request.RowsToReturn);
+                    Print(QueryEngineHost.Run(Comp<IQuerySourceSession>().StartSession(), CPathExpression.Compile(words[1]), request), request.RowsToReturn);
                     break;
                 case "transfer":
                     Print(Comp<IQuerySourceSession>().StartSession().GetDeepQueryProcessor()?.PerformTransfer(
-                        new Synchronizer.TransferConfig { SourcePath = CPathExpression.Compile(a[1]), TransferLongListsWithoutFilters = true,
+                        new Synchronizer.TransferConfig { SourcePath = CPathExpression.Compile(words[1]), TransferLongListsWithoutFilters = true,
                             StartAtRow = opt.ContainsKey("start") ? int.Parse(opt["start"]) : -1, LimitRows = opt.ContainsKey("rows") ? int.Parse(opt["rows"]) : -1 }), -1);
                     break;
                 case "insert":
-                    IDataSource node = Node(a[1], a[2]);
-                    Result(Write(() => Comp<IQuerySourceSession>().StartSession().InsertAction.ExecuteInsert(a[1], node, new string[0], false, null)));
+                    IDataSource node = Node(words[1], words[2]);
+                    Result(Write(() => Comp<IQuerySourceSession>().StartSession().InsertAction.ExecuteInsert(words[1], node, new string[0], false, null)));
                     break;
                 case "update":
-                    IDataSource changes = Node(a[1], a[2]);
-                    Result(Write(() => Comp<IQuerySourceSession>().StartSession().UpdateAction.ExecuteUpdate(a[1], changes, new string[0], false, null)));
+                    IDataSource changes = Node(words[1], words[2]);
+                    Result(Write(() => Comp<IQuerySourceSession>().StartSession().UpdateAction.ExecuteUpdate(words[1], changes, new string[0], false, null)));
                     break;
                 case "delete":
-                    Result(Write(() => Comp<IQuerySourceSession>().StartSession().DeleteAction.ExecuteDelete(a[1], a[2], new string[0], false, null)));
+                    Result(Write(() => Comp<IQuerySourceSession>().StartSession().DeleteAction.ExecuteDelete(words[1], words[2], new string[0], false, null)));
                     break;
                 case "actions":
                     foreach (IAction act in Actions())
                         Out(act.Name + ": " + act.Description);
                     break;
                 case "action":
-                    IAction action = Actions().FirstOrDefault(x => x.Name == a[1]);
+                    IAction action = Actions().FirstOrDefault(x => x.Name == words[1]);
                     if (action == null)
-                        throw new ApplicationException("No action " + a[1]);
-                    IDataSource input = (IDataSource)XmlFile.LoadText(a[3], action.Input);
-                    Result(Write(() => action.Execute(comp as IQuerySourceSession, a[2] == "-" ? null : a[2], input, new string[0], false)));
+                        throw new ApplicationException("No action " + words[1]);
+                    IDataSource input = (IDataSource)XmlFile.LoadText(words[3], action.Input);
+                    Result(Write(() => action.Execute(comp as IQuerySourceSession, words[2] == "-" ? null : words[2], input, new string[0], false)));
                     break;
                 case "begin":
                     Utility.CurrentTransaction.Begin();
@@ -241,7 +241,7 @@ namespace Host
                 case "commit":
                 case "abort":
                     Utility.ActionSender.ReadLocks = explicitTxn = false;
-                    if (a[0] == "commit")
+                    if (words[0] == "commit")
                         Utility.CurrentTransaction.Commit();
                     else
                         Utility.CurrentTransaction.Abort();
@@ -249,18 +249,18 @@ namespace Host
                     break;
                 case "new":
                     host.UserFilename = null;
-                    Out(Comp<IFileManager>().NewFile(a.Count > 1));
+                    Out(Comp<IFileManager>().NewFile(words.Count > 1));
                     break;
                 case "open":
-                    FileOpenResult opened = Comp<IFileManager>().OpenMoniker(a[1]);
+                    FileOpenResult opened = Comp<IFileManager>().OpenMoniker(words[1]);
                     if (opened == FileOpenResult.NoError)
-                        host.UserFilename = a[1];
-                    Out(opened + " " + a[1]);
+                        host.UserFilename = words[1];
+                    Out(opened + " " + words[1]);
                     break;
                 case "save":
-                    if (a.Count == 1 && host.UserFilename == null)
+                    if (words.Count == 1 && host.UserFilename == null)
                         goto case "saveas";
-                    host.UserFilename = a.Count > 1 ? a[1] : host.UserFilename;
+                    host.UserFilename = words.Count > 1 ? words[1] : host.UserFilename;
                     Out(Comp<IFileManager>().Save(host.UserFilename) + " " + host.UserFilename);
                     break;
                 case "saveas":
@@ -279,11 +279,11 @@ namespace Host
                     Out("ok");
                     break;
                 case "upgrade":
-                    Out(Comp<IFileManager>().CheckUpgrade(a[1], a[2], a[3]) ? "true" : "false");
+                    Out(Comp<IFileManager>().CheckUpgrade(words[1], words[2], words[3]) ? "true" : "false");
                     break;
                 case "search":
-                    searchCatalog = a[1];
-                    searchExpr = new FullTextSearchExpression(string.Join(" ", a.Skip(2).Where(x => !x.StartsWith("rows="))));
+                    searchCatalog = words[1];
+                    searchExpr = new FullTextSearchExpression(string.Join(" ", words.Skip(2).Where(x => !x.StartsWith("rows="))));
                     searchRows = opt.ContainsKey("rows") ? int.Parse(opt["rows"]) : 10;
                     searchBookmark = null;
                     goto case "more";
@@ -311,12 +311,12 @@ namespace Host
                     break;
                 case "set":
                     XmlDocument doc = new XmlDocument();
-                    XmlElement value = doc.CreateElement(a[1]);
-                    if (a[2].StartsWith("<"))
-                        value.InnerXml = a[2];
+                    XmlElement value = doc.CreateElement(words[1]);
+                    if (words[2].StartsWith("<"))
+                        value.InnerXml = words[2];
                     else
-                        value.InnerText = a[2];
-                    MemberInfo member = config.SetMember(comp, a[1], value);
+                        value.InnerText = words[2];
+                    MemberInfo member = config.SetMember(comp, words[1], value);
                     RestartOnChangeAttribute restart = (RestartOnChangeAttribute)Attribute.GetCustomAttribute(member, typeof(RestartOnChangeAttribute));
                     if (restart != null && comp is IRestartable)
                         ((IRestartable)comp).RestartOnPropertyChange(restart.Rebuild);
@@ -326,7 +326,7 @@ namespace Host
                     Out("timers: " + host.FireTimers(true));
                     break;
                 case "wait":
-                    DateTime until = DateTime.UtcNow.AddSeconds(double.Parse(a[1], System.Globalization.CultureInfo.InvariantCulture));
+                    DateTime until = DateTime.UtcNow.AddSeconds(double.Parse(words[1], System.Globalization.CultureInfo.InvariantCulture));
                     while (DateTime.UtcNow < until)
                     {
                         Application.DoEvents();
@@ -338,26 +338,26 @@ namespace Host
                     Dialogs.Show(Comp<Control>());
                     break;
                 case "press":
-                    Dialogs.Press(Comp<Control>(), a[1]);
+                    Dialogs.Press(Comp<Control>(), words[1]);
                     Out("ok");
                     break;
                 case "check":
-                    Dialogs.Check(Comp<Control>(), a[1], a[2] == "on");
+                    Dialogs.Check(Comp<Control>(), words[1], words[2] == "on");
                     Out("ok");
                     break;
                 case "answer":
-                    Dialogs.Answers.Insert(0, new KeyValuePair<string, string>(a[1] == "*" ? "" : a[1], a[2]));
+                    Dialogs.Answers.Insert(0, new KeyValuePair<string, string>(words[1] == "*" ? "" : words[1], words[2]));
                     Out("ok");
                     break;
                 case "trace":
-                    host.Trace = a[1] == "on";
+                    host.Trace = words[1] == "on";
                     Out("ok");
                     break;
                 case "help":
                     Out(Usage);
                     break;
                 default:
-                    throw new ApplicationException("Unknown command " + a[0] + " (try help)");
+                    throw new ApplicationException("Unknown command " + words[0] + " (try help)");
             }
         }
 

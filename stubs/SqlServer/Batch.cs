@@ -1,5 +1,5 @@
 /*
- * Stand-in part (SQL Server stand-in): runs a T-SQL batch on PostgreSQL. The batch is split into
+ * Part of the SQL Server stand-in: runs a T-SQL batch on PostgreSQL. The batch is split into
  * statements (at ';' and where a new statement begins, as T-SQL allows), the SQL Server-only forms
  * the SQL adapter sends are handled here (SET options, IF OBJECT_ID/sysindexes/DB_ID guards,
  * CREATE/DROP DATABASE, DBCC CHECKIDENT, WITH NOCHECK and NOCHECK CONSTRAINT foreign keys, which

@@ -1,5 +1,5 @@
 /*
- * Stand-in part: turns the T-SQL that the SQL adapters send into PostgreSQL, for the stand-ins that run it on a
+ * Part of both SQL stand-ins: turns the T-SQL that the SQL adapters send into PostgreSQL, for the stand-ins that run it on a
  * PostgreSQL server. Every identifier, bracketed or bare, becomes a "quoted" name with its case kept, so columns read
  * back spelled as the SQL wrote them. Text types become citext, so comparisons, LIKE, ORDER BY and unique indexes
  * ignore case as in SQL Server, and NULL sorts first as there. bit becomes smallint (literals 1/0 work; the readers
@@ -172,10 +172,10 @@ namespace TSqlToPg
             if (W(t, 0) == "EXEC" && W(t, 1) == "SP_RENAME")
             {
                 // exec sp_rename 'old', 'new': renames the table and its "old.Index" indexes
-                string a = t[2].Text, b = t[4].Text;
-                return "ALTER TABLE " + Q(a) + " RENAME TO " + Q(b) + ";\nDO $$DECLARE r record; BEGIN FOR r IN SELECT c.relname FROM pg_index x JOIN pg_class c ON c.oid = x.indexrelid WHERE x.indrelid = " +
-                    Lit(Q(b)) + "::regclass AND left(c.relname, " + (a.Length + 1) + ") = " + Lit(a + ".") + " LOOP EXECUTE format('ALTER INDEX %I RENAME TO %I', r.relname, " +
-                    Lit(b) + " || substr(r.relname, " + (a.Length + 1) + ")); END LOOP; END$$";
+                string oldName = t[2].Text, newName = t[4].Text;
+                return "ALTER TABLE " + Q(oldName) + " RENAME TO " + Q(newName) + ";\nDO $$DECLARE r record; BEGIN FOR r IN SELECT c.relname FROM pg_index x JOIN pg_class c ON c.oid = x.indexrelid WHERE x.indrelid = " +
+                    Lit(Q(newName)) + "::regclass AND left(c.relname, " + (oldName.Length + 1) + ") = " + Lit(oldName + ".") + " LOOP EXECUTE format('ALTER INDEX %I RENAME TO %I', r.relname, " +
+                    Lit(newName) + " || substr(r.relname, " + (oldName.Length + 1) + ")); END LOOP; END$$";
             }
             if (W(t, 0) == "DROP" && W(t, 1) == "INDEX")
             {
@@ -280,18 +280,18 @@ namespace TSqlToPg
 
             for (int i = 0; i < t.Count; i++)
             {
-                Tok k = t[i];
+                Tok tok = t[i];
                 string u = W(t, i);
-                if (k.Kind == K.Sym)
+                if (tok.Kind == K.Sym)
                 {
-                    if (k.Text == "(")
+                    if (tok.Text == "(")
                     {
                         st.Push(new Paren { After = after, Apply = apply });
                         after = null;
                         apply = false;
                         o.Add("(");
                     }
-                    else if (k.Text == ")")
+                    else if (tok.Text == ")")
                     {
                         Paren p = st.Pop();
                         if (p.Before != null)
@@ -301,31 +301,31 @@ namespace TSqlToPg
                     }
                     else
                     {
-                        if (k.Text == "," && inSelect && st.Count == 1)
+                        if (tok.Text == "," && inSelect && st.Count == 1)
                         {
                             EndItem();
                             itemStart = o.Count + 1;
                         }
-                        o.Add(k.Text);
+                        o.Add(tok.Text);
                     }
                     continue;
                 }
-                if (k.Kind == K.Str)
+                if (tok.Kind == K.Str)
                 {
-                    o.Add(Lit(k.Text));
+                    o.Add(Lit(tok.Text));
                     continue;
                 }
-                if (k.Kind == K.Num)
+                if (tok.Kind == K.Num)
                 {
-                    o.Add(k.Text);
+                    o.Add(tok.Text);
                     continue;
                 }
-                if (k.Kind == K.Param)
+                if (tok.Kind == K.Param)
                 {
-                    string n = k.Text.Substring(1);
+                    string n = tok.Text.Substring(1);
                     if (!Parameters.Contains(n))
                         Parameters.Add(n);
-                    o.Add(k.Text);
+                    o.Add(tok.Text);
                     continue;
                 }
                 if (u != null)
@@ -407,7 +407,7 @@ namespace TSqlToPg
                         continue;
                     }
                 }
-                o.Add(Q(k.Text));
+                o.Add(Q(tok.Text));
                 if (awaitAlias)
                 {
                     o.Add("ON TRUE");

@@ -1,5 +1,5 @@
 #!/bin/bash
-# Starts the private PostgreSQL 15 cluster that the System.Data.SqlServerCe stand-in (stubs/SqlServerCe) runs on.
+# Starts the private PostgreSQL 15 cluster that the SQL Server Compact and SQL Server stand-ins (stubs/SqlServerCe, stubs/SqlServer) run on.
 # Idempotent: does nothing when the server already answers. Settings: XMLDB_PG_PORT (5433), XMLDB_PG_DATA (/tmp/xmldb-pg).
 set -e
 BIN=/usr/lib/postgresql/15/bin

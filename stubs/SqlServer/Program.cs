@@ -187,7 +187,7 @@ namespace SqlServerStandIn
 			Token(0xE3, t => { t.U8(type); t.BVarChar(newValue); t.BVarChar(oldValue); });
 		}
 
-		/// <summary>ENVCHANGE with binary values: collation (7) and transaction begin (8), rollback (9), commit (10).</summary>
+		/// <summary>ENVCHANGE with binary values: collation (7) and transaction begin (8), commit (9), rollback (10).</summary>
 		public void EnvChange(int type, byte[] newValue, byte[] oldValue)
 		{
 			Token(0xE3, t => { t.U8(type); t.U8(newValue.Length); t.Bytes(newValue); t.U8(oldValue.Length); t.Bytes(oldValue); });
@@ -501,7 +501,7 @@ namespace SqlServerStandIn
 					if (txn == null)
 						throw new InvalidOperationException("There is no open transaction.");
 					NpgsqlTxnEnd(request == 7);
-					w.EnvChange(request == 7 ? 10 : 9, none, id);
+					w.EnvChange(request == 7 ? 9 : 10, none, id);
 				}
 				else
 					throw new NotSupportedException("Transaction request " + request);

@@ -24,7 +24,7 @@ namespace XmlDbAdapter.Tests
             return h;
         }
 
-        static void Schema(HostRun h, string from, string to)
+        static void EditSchema(HostRun h, string from, string to)
         {
             File.WriteAllText(h.File("shop.schema.xml"), File.ReadAllText(h.File("shop.schema.xml")).Replace(from, to));
         }
@@ -41,8 +41,8 @@ namespace XmlDbAdapter.Tests
             o = h.Run("s.config.xml", "transfer /Customers start=0 rows=1", "transfer /Customers start=5 rows=1");
             Assert.Contains("<Sequence Count=\"1\">\n<Customer>", o);
             Assert.EndsWith("<Sequence Count=\"0\">\n</Sequence>\n", o);
-            Schema(h, "Version=\"1\"", "Version=\"2\"");
-            Schema(h, "<Field ID=\"Number\"", "<Field ID=\"Phone\" Type=\"System.String\" Optional=\"true\" /><Field ID=\"Number\"");
+            EditSchema(h, "Version=\"1\"", "Version=\"2\"");
+            EditSchema(h, "<Field ID=\"Number\"", "<Field ID=\"Phone\" Type=\"System.String\" Optional=\"true\" /><Field ID=\"Number\"");
             o = h.Run("s.config.xml", "update /Customers[ID='" + B + "'] <Customer><Phone>555</Phone></Customer>", "query /Customers fields=Phone");
             Assert.Contains("<Phone>555</Phone>", o);
         }
@@ -101,8 +101,8 @@ namespace XmlDbAdapter.Tests
             var h = Setup(out _);
             h.Run("s.config.xml", InsertA, InsertO);
             File.Copy(h.File("shop.schema.xml"), h.File("shop1.xml"));
-            Schema(h, "Version=\"1\"", "Version=\"2\"");
-            Schema(h, "Root=\"Shop\">", "Root=\"Mall\"><Type Name=\"Mall\"><PrimaryKey Field1=\"ID\" /><Field ID=\"ID\" Type=\"System.String\" Optional=\"true\" />"
+            EditSchema(h, "Version=\"1\"", "Version=\"2\"");
+            EditSchema(h, "Root=\"Shop\">", "Root=\"Mall\"><Type Name=\"Mall\"><PrimaryKey Field1=\"ID\" /><Field ID=\"ID\" Type=\"System.String\" Optional=\"true\" />"
                 + "<Field ID=\"Shops\" ComplexType=\"Shop\" Sequence=\"true\" /></Type>");
             string o = h.Run("a.config.xml", "trace on", "press \"Apply Upgrade\"");
             File.Copy(h.File("shop1.xml"), h.File("shop.schema.xml"), true);
